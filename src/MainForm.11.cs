@@ -1,0 +1,61 @@
+using System.Net.Http.Headers;
+using System.Net.Mail;
+using System.Net.NetworkInformation;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace LanvaNo.GUI;
+
+internal sealed partial class MainForm : Form
+{
+    /// <summary>
+    /// One message in a support conversation, with its sender and creation time.
+    /// </summary>
+    private sealed record SupportMessageSnapshot(
+        string Id,
+        string Sender,
+        string Content,
+        DateTimeOffset CreatedAt);
+    private sealed record SupportNotification(
+        string MessageId,
+        string Subject);
+    /// <summary>
+    /// Diagnostic fields sent with a support request when the user opts in; LatestHandshake is null
+    /// when no handshake time is known, so consumers must not assume a connected tunnel.
+    /// </summary>
+    private sealed record SupportDiagnosticUpload(
+        string ClientVersion,
+        string Platform,
+        string OSVersion,
+        string Architecture,
+        bool Administrator,
+        bool APIHealthy,
+        bool WireGuardFound,
+        bool WireGuardRunning,
+        bool Authenticated,
+        bool EmailVerified,
+        string ConnectionRegion,
+        int AvailableRegions,
+        DateTimeOffset? LatestHandshake);
+    /// <summary>
+    /// Unsent support request kept between edits; UpdatedAt records the last change and RequestId
+    /// ties the draft to one request.
+    /// </summary>
+    private sealed record SupportDraft(
+        string RequestId,
+        string Category,
+        string Subject,
+        string Message,
+        bool IncludeDiagnostics,
+        DateTimeOffset UpdatedAt);
+    private sealed partial record AccountSnapshot(
+        string Id,
+        string Email,
+        string PlanId,
+        string PlanName,
+        long BalanceMicros,
+        bool EmailVerified,
+        DateTimeOffset? SubscriptionExpiresAt,
+        int BandwidthLimitMbps);
+}
