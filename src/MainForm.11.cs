@@ -21,10 +21,15 @@ internal sealed partial class MainForm : Form
         string MessageId,
         string Subject);
     /// <summary>
-    /// Diagnostic fields sent with a support request when the user opts in; LatestHandshake is null
-    /// when no handshake time is known, so consumers must not assume a connected tunnel.
+    /// What a support request carries of the diagnostic: the report id, the SHA-256 of the
+    /// redacted report and a one-line summary.
     /// </summary>
-    private sealed record SupportDiagnosticUpload(
+    private sealed record SupportDiagnosticUpload(string Id, string Sha256, string Summary);
+    /// <summary>
+    /// Diagnostic fields collected for a support request when the user opts in; LatestHandshake is
+    /// null when no handshake time is known, so consumers must not assume a connected tunnel.
+    /// </summary>
+    private sealed record SupportDiagnosticSnapshot(
         string ClientVersion,
         string Platform,
         string OSVersion,

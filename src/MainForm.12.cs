@@ -11,8 +11,6 @@ namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed record AccountSnapshot(string Id, string Email, string PlanId, string PlanName, long BalanceMicros, bool EmailVerified, DateTimeOffset? SubscriptionExpiresAt, int BandwidthLimitMbps);
-
     /// <summary>
     /// Mutable so the traffic counters can be updated while the tunnel is live; region and start
     /// time stay fixed for the session.
@@ -53,6 +51,9 @@ internal sealed partial class MainForm : Form
     {
         public string PreferredRegionId { get; set; }
         public string FavoriteRegionId { get; set; }
+        public string? Country { get; set; }
+        public string? SpecificNodeId { get; set; }
+        public bool AutoReconnectEnabled { get; set; }
         /// <summary>
         /// Defaults apply when a saved preferences file lacks the property.
         /// </summary>

@@ -13,10 +13,10 @@ namespace LanvaNo.GUI;
 internal sealed partial class MainForm : Form
 {
     /// <summary>
-    /// Runs the CLI "diagnostics" command and condenses its JSON into the support upload; a
+    /// Runs the CLI "diagnostics" command and condenses its JSON into the diagnostic snapshot; a
     /// non-zero exit surfaces the CLI output as the error message.
     /// </summary>
-    private async Task<SupportDiagnosticUpload> CollectSupportDiagnosticsAsync()
+    private async Task<SupportDiagnosticSnapshot> CollectSupportDiagnosticsAsync()
     {
         var result = await RunClientAsync(new[] { "diagnostics" }, null, TimeSpan.FromSeconds(35));
         if (result.ExitCode != 0)
@@ -44,7 +44,7 @@ internal sealed partial class MainForm : Form
         }
 
         // The platform field is fixed to "windows" rather than read from the JSON.
-        return new SupportDiagnosticUpload(
+        return new SupportDiagnosticSnapshot(
             ReadString(root, "clientVersion"),
             "windows",
             ReadString(root, "operatingSystem"),

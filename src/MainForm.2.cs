@@ -42,7 +42,7 @@ internal sealed partial class MainForm : Form
                 }
 
                 // Only absolute https URLs replace the default, since the value is passed to
-                // OpenUrl.
+                // OpenWeb.
                 if (support.TryGetProperty("telegramUrl", out var urlElement) &&
                     Uri.TryCreate(urlElement.GetString(), UriKind.Absolute, out var uri) &&
                     uri.Scheme == Uri.UriSchemeHttps)
@@ -133,7 +133,7 @@ internal sealed partial class MainForm : Form
             new TicketCategory("feedback", "意见反馈")
         });
         category.SelectedItem = category.Items.Cast<TicketCategory>().FirstOrDefault(item =>
-            string.Equals(item.Code, presetCategory, StringComparison.OrdinalIgnoreCase)) ?? category.Items[0];
+            string.Equals(item.Value, presetCategory, StringComparison.OrdinalIgnoreCase)) ?? category.Items[0];
         form.Controls.Add(category, 0, 1);
         form.Controls.Add(FieldLabel("工单标题"), 0, 2);
         var subject = new TextBox();
@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
         {
             // An unknown stored category code keeps the current selection instead of clearing it.
             category.SelectedItem = category.Items.Cast<TicketCategory>().FirstOrDefault(item =>
-                string.Equals(item.Code, restoredDraft.Category, StringComparison.OrdinalIgnoreCase)) ?? category.SelectedItem;
+                string.Equals(item.Value, restoredDraft.Category, StringComparison.OrdinalIgnoreCase)) ?? category.SelectedItem;
             subject.Text = restoredDraft.Subject;
             message.Text = restoredDraft.Message;
             includeDiagnostics.Checked = restoredDraft.IncludeDiagnostics;
@@ -198,10 +198,11 @@ internal sealed partial class MainForm : Form
         {
             SaveSupportDraft(new SupportDraft(
                 draftRequestId,
-                (category.SelectedItem as TicketCategory)?.Code ?? "technical",
+                (category.SelectedItem as TicketCategory)?.Value ?? "technical",
                 subject.Text,
                 message.Text,
-                includeDiagnostics.Checked));
+                includeDiagnostics.Checked,
+                DateTimeOffset.UtcNow));
         }
         // One-shot debounce: each keystroke restarts the 700 ms timer, so typing saves once, 700
         // ms after the last change, not on every character.
@@ -219,7 +220,7 @@ internal sealed partial class MainForm : Form
         var openTelegram = new Button();
         ConfigureButton(openTelegram, telegramLabel, Color.FromArgb(31, 90, 132), TextPrimary);
         SetButtonIcon(openTelegram, NativeIcon.Telegram, 17, TextPrimary);
-        openTelegram.Click += (_, _) => OpenUrl(telegramUrl);
+        openTelegram.Click += (_, _) => OpenWeb(telegramUrl);
         form.Controls.Add(openTelegram, 0, 9);
         layout.Controls.Add(createPanel, 0, 1);
 
@@ -428,7 +429,7 @@ internal sealed partial class MainForm : Form
                 request.Headers.TryAddWithoutValidation("Idempotency-Key", draftRequestId);
                 request.Content = new StringContent(JsonSerializer.Serialize(new
                 {
-                    category = selected.Code,
+                    category = selected.Value,
                     subject = title,
                     message = body,
                     diagnostic = diagnostic is null ? null : new
@@ -502,9 +503,13 @@ internal sealed partial class MainForm : Form
         {
             closingSupport = true;
             supportRefreshTimer.Stop();
-            // After a successful submit this saves the fields again, recreating a draft with the
-            // same request id that DeleteSupportDraft just removed.
-            SaveCurrentDraft();
+            draftSaveTimer.Stop();
+            // A successful submit closes with OK after deleting the draft; saving again would
+            // bring back its request id, which the service has already used.
+            if (dialog.DialogResult != DialogResult.OK)
+            {
+                SaveCurrentDraft();
+            }
         };
         dialog.ShowDialog(this);
     }

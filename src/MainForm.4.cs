@@ -147,6 +147,13 @@ internal sealed partial class MainForm : Form
             safetyNote.AutoSize = true;
             safetyNote.Padding = new Padding(15, 6, 15, 6);
             safetyNote.TextAlign = ContentAlignment.MiddleCenter;
+            // A click on the pill selects the recommended node, under the same rule as the
+            // recommendation button.
+            safetyNote.Cursor = Cursors.Hand;
+            safetyNote.Click += (_, _) =>
+            {
+                if (recommendNodeButton.Enabled) SelectRecommendedNode();
+            };
             layout.Controls.Add(safetyNote, 0, 0); layout.SetColumnSpan(safetyNote, 2);
 
             var heroHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Margin = new Padding(0, 0, 10, 8) };
@@ -160,7 +167,7 @@ internal sealed partial class MainForm : Form
             heroConnectButton.AccessibleName = "连接 VPN";
             heroConnectButton.FlatAppearance.BorderSize = 0;
             heroConnectButton.Paint += DrawHeroConnectButton;
-            heroConnectButton.Click += (_, _) => ClickHeroConnectButton();
+            heroConnectButton.Click += async (_, _) => await HandlePrimaryConnectionActionAsync();
             // The button is not docked, so it has to be recentred by hand whenever the host is
             // resized.
             heroHost.Resize += (_, _) => CenterHeroButton();
@@ -204,7 +211,7 @@ internal sealed partial class MainForm : Form
             speedButton.Margin = new Padding(0);
             speedButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(18, 68, 100);
             SetButtonIcon(speedButton, NativeIcon.Refresh, 12, Color.FromArgb(117, 172, 224));
-            speedButton.Click += async (_, _) => await RefreshGeoInfoAsync();
+            speedButton.Click += async (_, _) => await RefreshNodeStatusAsync();
             protectionRow.Controls.Add(speedButton, 3, 0);
             regionBox.Dock = DockStyle.Fill;
             regionBox.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -255,7 +262,7 @@ internal sealed partial class MainForm : Form
                 // Outer edges get no margin and inner edges get 5 on each side, so neighbouring
                 // buttons end up 10 apart and the row stays flush with the card.
                 quickNodeButton.Margin = new Padding(index == 0 ? 0 : 5, 0, index == 2 ? 0 : 5, 0);
-                quickNodeButton.Click += async (_, _) => await SelectQuickNodeAsync(quickIndex);
+                quickNodeButton.Click += (_, _) => SelectQuickNode(quickIndex);
                 quickButtonRow.Controls.Add(quickNodeButton, index, 0);
             }
             layout.Controls.Add(quickButtonRow, 0, 2); layout.SetColumnSpan(quickButtonRow, 2);
@@ -285,7 +292,7 @@ internal sealed partial class MainForm : Form
             {
                 preferences.AutoReconnectEnabled = autoReconnectBox.Checked;
                 SavePreferences();
-                WriteLog(autoReconnectBox.Checked ? "已开启断线自动重连。" : "已关闭断线自动重连。");
+                AppendLog(autoReconnectBox.Checked ? "已开启断线自动重连。" : "已关闭断线自动重连。");
             };
             smartFailoverBox.Text = "节点故障时智能切换";
             smartFailoverBox.ForeColor = TextMuted;
@@ -298,7 +305,7 @@ internal sealed partial class MainForm : Form
             {
                 preferences.SmartFailoverEnabled = smartFailoverBox.Checked;
                 SavePreferences();
-                WriteLog(smartFailoverBox.Checked ? "已开启节点故障时智能切换。" : "已关闭节点故障时智能切换。");
+                AppendLog(smartFailoverBox.Checked ? "已开启节点故障时智能切换。" : "已关闭节点故障时智能切换。");
             };
             UpdateQuickNodeButtons();
             UpdateConnectionStrategySummaries();
@@ -323,22 +330,23 @@ internal sealed partial class MainForm : Form
         }
 
         /// <summary>
-        /// Builds one strategy row: a 28-wide icon column, a title that fills the middle, and a
-        /// 64-wide button that runs the given action. The summary and actionText arguments are not
-        /// placed in the row.
+        /// Builds one strategy row: a 28-wide icon column, the title, the summary of the current
+        /// choice in the remaining middle, and a 64-wide button that runs the given action and is
+        /// named by actionText for assistive tools.
         /// </summary>
         private Control BuildStrategyRow(NativeIcon icon, string title, Label summary, string actionText, Action action)
         {
             var row = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
-                ColumnCount = 3,
+                ColumnCount = 4,
                 RowCount = 1,
                 BackColor = Color.FromArgb(14, 35, 53),
                 Margin = new Padding(0, 3, 0, 3),
                 Padding = new Padding(12, 0, 8, 0)
             };
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 28));
+            row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 64));
             // The generated bitmap is kept in generatedIcons, which the form owns, since the
@@ -346,22 +354,35 @@ internal sealed partial class MainForm : Form
             var iconImage = CreateNativeIcon(icon, 18, Color.FromArgb(82, 201, 238));
             generatedIcons.Add(iconImage);
             row.Controls.Add(new PictureBox { Image = iconImage, Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.CenterImage }, 0, 0);
-            row.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = TextPrimary, Font = new Font(Font.FontFamily, 9f, FontStyle.Bold), AutoEllipsis = true }, 1, 0);
+            row.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = TextPrimary, Font = new Font(Font.FontFamily, 9f, FontStyle.Bold), AutoSize = true }, 1, 0);
+            summary.Dock = DockStyle.Fill;
+            summary.TextAlign = ContentAlignment.MiddleLeft;
+            summary.ForeColor = TextMuted;
+            summary.Font = new Font(Font.FontFamily, 8.5f);
+            summary.AutoEllipsis = true;
+            row.Controls.Add(summary, 2, 0);
             var button = new Button();
             ConfigureButton(button, "设置 ›", Color.FromArgb(28, 55, 79), TextPrimary);
             button.Font = new Font("Microsoft YaHei UI", 8.5f, FontStyle.Bold);
             button.Margin = new Padding(3, 7, 0, 7);
+            button.AccessibleName = actionText;
             button.Click += (_, _) => action();
-            row.Controls.Add(button, 2, 0);
+            row.Controls.Add(button, 3, 0);
             return row;
         }
 
         /// <summary>
-        /// Both summaries are set to empty text, so the strategy rows show only their titles.
+        /// Shows the chosen route strategy, with the fixed node's name, and the connection mode.
         /// </summary>
         private void UpdateConnectionStrategySummaries()
         {
-            routeStrategySummary.Text = string.Empty;
-            connectionModeSummary.Text = string.Empty;
+            var fixedRegion = regionBox.Items.Cast<RegionOption>()
+                .FirstOrDefault(option => option.Id == preferences.PreferredRegionId);
+            routeStrategySummary.Text = preferences.RouteStrategy == "fixed"
+                ? "固定线路 · " + (fixedRegion?.Name ?? "未选择")
+                : "智能线路";
+            connectionModeSummary.Text = string.Equals(preferences.ConnectionMode, "global", StringComparison.OrdinalIgnoreCase)
+                ? "全局保护"
+                : preferences.ConnectionMode;
         }
 }

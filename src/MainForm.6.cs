@@ -451,15 +451,22 @@ internal sealed partial class MainForm : Form
         buttonLayout.Controls.Add(closeButton, 2, 0);
         layout.Controls.Add(buttonLayout, 0, 4);
         retentionBox.Enabled = enabledBox.Checked;
+        var restoringEnabledBox = false;
         enabledBox.CheckedChanged += (_, _) =>
         {
             // Declining resets the box to checked, which raises this handler again. That second
-            // pass takes the enabled path without a prompt.
+            // pass is skipped, so the running session's record and count are kept.
+            if (restoringEnabledBox)
+            {
+                return;
+            }
             if (!enabledBox.Checked && MessageBox.Show(dialog,
                 "关闭连接记录会立即清空已有本地记录，并停止当前会话统计。是否继续？", "关闭连接记录",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
+                restoringEnabledBox = true;
                 enabledBox.Checked = true;
+                restoringEnabledBox = false;
                 return;
             }
             preferences.ConnectionHistoryEnabled = enabledBox.Checked;

@@ -194,7 +194,7 @@ internal sealed partial class MainForm : Form
             // A disconnected report is shown as a hint, not treated as a failed check.
             if (!check.Connected)
             {
-                ShowMessage("VPN 尚未连接。请在正式连接后运行泄漏自检。", isError: true);
+                ShowMessage("VPN 尚未连接。请在正式连接后运行泄漏自检。", error: true);
                 return;
             }
 
@@ -204,7 +204,7 @@ internal sealed partial class MainForm : Form
                 $"IPv6 默认路由：{PassText(check.IPv6Protected)}\n" +
                 $"隧道 DNS：{PassText(check.DNSProtected)}";
             ShowMessage(check.Passed ? "泄漏自检通过。\n\n" + detail : check.Summary + "\n\n" + detail,
-                isError: !check.Passed);
+                error: !check.Passed);
         });
     }
 
@@ -230,7 +230,7 @@ internal sealed partial class MainForm : Form
             ShowMessage(readiness.CanStartPrototype
                     ? "持续保护原型环境预检通过。\n\n" + detail + "\n\n当前版本只提供安全预检，不会安装过滤规则。"
                     : "持续保护原型环境尚未准备完成。\n\n" + detail,
-                isError: !readiness.CanStartPrototype);
+                error: !readiness.CanStartPrototype);
         });
     }
 

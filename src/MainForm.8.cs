@@ -14,6 +14,8 @@ internal sealed partial class MainForm : Form
         {
             this.Regions = Regions;
         }
+
+        public List<RegionDto> Regions { get; }
     }
 
     private sealed class RegionOption
@@ -80,6 +82,7 @@ internal sealed partial class MainForm : Form
         public int? EstimatedFullPathLatencyMs { get; set; }
         public int? ObservedEndToEndLatencyMs { get; set; }
         public string LatencyKindText => "入口";
+        public string NodeRotationCountry => RotationCountryOf(CountryCode).ToString();
         public double MeasuredPacketLossPercent { get; set; }
         public double? ExitLatencyMS { get; }
         public double? ExitPacketLossPercent { get; }

@@ -7,7 +7,6 @@ namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed record RegionResponse(List<RegionDto> Regions);
     private sealed record RegionDto(
         string Id,
         string DisplayName,
@@ -65,14 +64,4 @@ internal sealed partial class MainForm : Form
             }
         }
     }
-
-    /// <summary>
-    /// Latency and jitter are null when no sample gets through. Packet loss is always set.
-    /// </summary>
-    private sealed record LatencyMeasurement(
-        int? LatencyMs,
-        int? JitterMs,
-        int SuccessfulSamples,
-        double PacketLossPercent
-    );
 }

@@ -198,7 +198,7 @@ internal sealed partial class MainForm : Form
         // Runs every 15 seconds and only refreshes data. It leaves the selected node and the
         // subscription untouched, so the user's current choice is not overwritten in the
         // background.
-        refreshTimer.Tick += async (_, _) => await RefreshNetworkDataAsync(updateSelection: false, updateSubscription: false);
+        refreshTimer.Tick += async (_, _) => await RefreshNetworkDataAsync(logFailures: false);
         telemetryTimer.Interval = 3_000;
         // Connection health is polled every 3 seconds, more often than the data refresh, so drops
         // are noticed quickly.
@@ -383,6 +383,9 @@ internal sealed partial class MainForm : Form
         menuItems.Add(new ToolStripSeparator());
         menu.Items.Add("系统设置", null, (_, _) => ShowSystemSettingsDialog());
         menu.Items.Add("检测出口 IP", null, async (_, _) => await ShowPublicIPAsync());
+        menu.Items.Add("保护预检", null, async (_, _) => await RunProtectionReadinessAsync());
+        menu.Items.Add("泄漏自检", null, async (_, _) => await RunLeakCheckAsync());
+        menu.Items.Add("安全握手测试", null, async (_, _) => await TestConnectionAsync());
         menu.Items.Add("个人中心", null, async (_, _) => await ShowAccountCenterAsync());
         if (authenticated)
         {

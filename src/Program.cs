@@ -54,14 +54,14 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         if (args.Length == 1 && args[0].Equals("--preview-ui", StringComparison.OrdinalIgnoreCase))
         {
-            using var preview = new MainForm(previewSignedOut: true);
+            using var preview = new MainForm(previewMode: true);
             Application.Run(preview);
             return;
         }
 
         if (args.Length >= 2 && args[0].Equals("--preview-screenshot", StringComparison.OrdinalIgnoreCase))
         {
-            using var preview = new MainForm(previewSignedOut: true);
+            using var preview = new MainForm(previewMode: true);
             if (args.Length >= 4 && int.TryParse(args[2], out var width)
                 && int.TryParse(args[3], out var height))
             {
