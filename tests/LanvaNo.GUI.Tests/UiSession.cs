@@ -8,8 +8,8 @@ namespace LanvaNo.GUI.Tests;
 /// <summary>
 /// Runs one MainForm on its own UI thread with a message loop, as Program.Main does, against the
 /// client core stand-in built beside it, with a fresh per-user data folder. Message boxes are
-/// recorded and answered (Yes/OK unless a test queues other answers); other modal dialogs go to
-/// the test's handler.
+/// recorded and answered (queued answers first, else OK, Yes, or No to an update offer); other
+/// modal dialogs go to the test's handler.
 /// </summary>
 internal sealed class UiSession
 {
@@ -116,7 +116,11 @@ internal sealed class UiSession
             {
                 var text = dialog.GetType().GetField("msgbox_text", Members)?.GetValue(dialog) as string ?? "";
                 Messages.Add(dialog.Text + "：" + text);
-                dialog.DialogResult = Answers.Count > 0 ? Answers.Dequeue() : dialog.Controls.OfType<Button>().Any(button => button.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK;
+                var yesNo = dialog.Controls.OfType<Button>().Any(button => button.DialogResult == DialogResult.Yes);
+                // The startup update offer is declined unless a test queues an answer for it.
+                dialog.DialogResult = Answers.Count > 0 ? Answers.Dequeue()
+                    : !yesNo ? DialogResult.OK
+                    : dialog.Text.Contains("更新") ? DialogResult.No : DialogResult.Yes;
             }
             else if (handledDialogs.Add(dialog))
             {
