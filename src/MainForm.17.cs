@@ -367,6 +367,13 @@ internal sealed partial class MainForm : Form
                         {
                             writer.WriteStringValue("[已隐藏]");
                         }
+                        else if (property.Value.ValueKind == JsonValueKind.String
+                                 && property.Name.EndsWith("version", StringComparison.OrdinalIgnoreCase))
+                        {
+                            // A four-part version such as 1.0.0.0 reads like an IPv4 address, but
+                            // under a version name it is the version support needs to see.
+                            writer.WriteStringValue(RedactText(property.Value.GetString() ?? string.Empty, keepDottedNumbers: true));
+                        }
                         else
                         {
                             WriteRedacted(writer, property.Value);
@@ -406,7 +413,7 @@ internal sealed partial class MainForm : Form
                 }.Any(word => normalized.Contains(word, StringComparison.Ordinal));
         }
 
-        static string RedactText(string value)
+        static string RedactText(string value, bool keepDottedNumbers = false)
         {
             if (value.Length == 0)
             {
@@ -431,10 +438,11 @@ internal sealed partial class MainForm : Form
                 match => IPAddress.TryParse(match.Value, out var address) && address.AddressFamily == AddressFamily.InterNetworkV6
                     ? "[已隐藏IP]"
                     : match.Value);
-            value = Regex.Replace(value,
-                @"(?<![0-9.])(?:(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)(?![0-9]|\.\d)",
-                "[已隐藏IP]");
-            return value;
+            return keepDottedNumbers
+                ? value
+                : Regex.Replace(value,
+                    @"(?<![0-9.])(?:(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)\.){3}(?:25[0-5]|2[0-4]\d|1\d\d|[1-9]?\d)(?![0-9]|\.\d)",
+                    "[已隐藏IP]");
         }
     }
 
@@ -449,9 +457,18 @@ internal sealed partial class MainForm : Form
             root.TryGetProperty("diagnostics", out var diagnostics);
             var hasDiagnostics = diagnostics.ValueKind == JsonValueKind.Object;
 
-            // The client core's own view wins where it has one; the window's fills the gaps.
-            var version = hasDiagnostics ? ReadString(diagnostics, "clientVersion") : "";
-            if (version.Length == 0) version = ReadString(application, "version");
+            // The window's version is the program the user runs; the client core's is added only
+            // when it differs. For the rest the core's view wins and the window's fills the gaps.
+            var version = ReadString(application, "version");
+            var coreVersion = hasDiagnostics ? ReadString(diagnostics, "clientVersion") : "";
+            if (version.Length == 0)
+            {
+                version = coreVersion;
+            }
+            else if (coreVersion.Length > 0 && ParseVersion(coreVersion) != ParseVersion(version))
+            {
+                version += $"（核心 {coreVersion}）";
+            }
             var system = hasDiagnostics
                 ? string.Join(" ", new[] { ReadString(diagnostics, "osVersion"), ReadString(diagnostics, "architecture") }.Where(part => part.Length > 0))
                 : "";

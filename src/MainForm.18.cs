@@ -136,8 +136,8 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task<bool> InstallUpdateAsync(ReleaseManifest release)
     {
-        // Only an https address of the release's own choosing is fetched; anything else in the
-        // manifest is a broken or tampered file.
+        // The installer is fetched over https only; any other address means a broken or tampered
+        // manifest.
         if (!Uri.TryCreate(release.InstallerUrl, UriKind.Absolute, out var installerUri) || installerUri.Scheme != Uri.UriSchemeHttps)
         {
             throw new InvalidOperationException("更新信息中的下载地址无效。");
