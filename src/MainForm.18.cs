@@ -136,26 +136,12 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task<bool> InstallUpdateAsync(ReleaseManifest release)
     {
-        // The installer is fetched over https only; any other address means a broken or tampered
-        // manifest.
-        if (!Uri.TryCreate(release.InstallerUrl, UriKind.Absolute, out var installerUri) || installerUri.Scheme != Uri.UriSchemeHttps)
-        {
-            throw new InvalidOperationException("更新信息中的下载地址无效。");
-        }
-
-        // Both go on the verifier's command line, so only characters that need no escaping under
-        // either Windows or Mono quoting are let through; the version is passed in parsed form.
+        // The version goes on the verifier's command line in parsed form, and the installer gets a
+        // name of this program's making, so neither needs escaping there.
         var version = (ParseVersion(release.Version) ?? throw new InvalidOperationException("更新信息中的版本号无效。")).ToString();
-        var fileName = Path.GetFileName(installerUri.LocalPath);
-        if (string.IsNullOrWhiteSpace(fileName) || fileName.StartsWith(".", StringComparison.Ordinal)
-            || !fileName.All(character => character is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z') or (>= '0' and <= '9') or '.' or '-' or '_'))
-        {
-            fileName = $"LanvaNo-Setup-{version}.exe";
-        }
-
         var folder = Path.Combine(Path.GetTempPath(), "LanvaNo-Update-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        var installerPath = Path.Combine(folder, fileName);
+        var installerPath = Path.Combine(folder, $"LanvaNo-Setup-{version}.exe");
         void Discard()
         {
             try { Directory.Delete(folder, true); } catch { }
@@ -164,7 +150,7 @@ internal sealed partial class MainForm : Form
         try
         {
             AppendLog($"正在下载 LanvaNo {release.Version}……");
-            using (var response = await downloadHttpClient.GetAsync(installerUri, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await downloadHttpClient.GetAsync(release.InstallerUrl, HttpCompletionOption.ResponseHeadersRead))
             {
                 if (!response.IsSuccessStatusCode)
                 {
@@ -369,18 +355,7 @@ internal sealed partial class MainForm : Form
             {
                 PropertyNameCaseInsensitive = true
             });
-            // A schema this build does not know may mean rules it would not enforce.
-            if (document is null || document.SchemaVersion != 1)
-            {
-                return empty;
-            }
-
-            return document with
-            {
-                Signers = (document.Signers ?? [])
-                    .Where(entry => entry is not null && !string.IsNullOrWhiteSpace(entry.Thumbprint))
-                    .ToList()
-            };
+            return document?.Signers is null ? empty : document;
         }
         catch (Exception)
         {
