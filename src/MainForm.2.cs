@@ -176,13 +176,15 @@ internal sealed partial class MainForm : Form
         ConfigureButton(submit, "提交工单", Primary, Color.FromArgb(4, 25, 20));
         SetButtonIcon(submit, NativeIcon.Send, 17, Color.FromArgb(4, 25, 20));
 
-        var restoredDraft = LoadSupportDraft();
+        // A preset subject means the caller opened the dialog for a specific issue, so the stored
+        // draft is left on disk: not loaded over it, not overwritten or deleted, and its request id
+        // not reused.
+        var usesStoredDraft = string.IsNullOrWhiteSpace(presetSubject);
+        var restoredDraft = usesStoredDraft ? LoadSupportDraft() : null;
         // Reusing the saved id keeps the idempotency key stable across dialog sessions until the
         // draft is deleted after a successful submit.
         var draftRequestId = restoredDraft?.RequestId ?? Guid.NewGuid().ToString("N");
-        // A preset subject means the caller opened the dialog for a specific issue, so the stored
-        // draft is left on disk and not loaded over it.
-        if (restoredDraft is not null && string.IsNullOrWhiteSpace(presetSubject))
+        if (restoredDraft is not null)
         {
             // An unknown stored category code keeps the current selection instead of clearing it.
             category.SelectedItem = category.Items.Cast<TicketCategory>().FirstOrDefault(item =>
@@ -196,6 +198,11 @@ internal sealed partial class MainForm : Form
         // Saves a snapshot of all four fields; a missing category falls back to "technical".
         void SaveCurrentDraft()
         {
+            if (!usesStoredDraft)
+            {
+                return;
+            }
+
             SaveSupportDraft(new SupportDraft(
                 draftRequestId,
                 (category.SelectedItem as TicketCategory)?.Value ?? "technical",
@@ -324,6 +331,9 @@ internal sealed partial class MainForm : Form
         var reloadingTickets = false;
         ticketList.SelectedIndexChanged += (_, _) =>
         {
+            // A reply needs one selected ticket, whenever the selection changes: under Mono the
+            // list reports no selection until its window exists, so the first load cannot tell.
+            sendReply.Enabled = ticketList.SelectedItems.Count == 1;
             if (reloadingTickets ||
                 ticketList.SelectedItems.Count != 1 ||
                 ticketList.SelectedItems[0].Tag is not string id)
@@ -446,8 +456,13 @@ internal sealed partial class MainForm : Form
                 }
 
                 // The draft is deleted only after a success status; on any failure it stays, so
-                // the same idempotency key is sent on retry.
-                DeleteSupportDraft();
+                // the same idempotency key is sent on retry. A debounced save still pending would
+                // write it back, with the used key, while the confirmation below is open.
+                draftSaveTimer.Stop();
+                if (usesStoredDraft)
+                {
+                    DeleteSupportDraft();
+                }
                 MessageBox.Show("工单已提交。我们会在账户消息和客服管理后台跟进。", "Cyvofen", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();

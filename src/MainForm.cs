@@ -432,9 +432,12 @@ internal sealed partial class MainForm : Form
 
     /// <summary>
     /// UseShellExecute is required on .NET Core and later for a URL to open in the default browser.
-    /// Without it, Process.Start treats the string as an executable path.
+    /// Without it, Process.Start treats the string as an executable path. Mono's shell execute of a
+    /// URL fails on Linux, so there the desktop's xdg-open is asked directly.
     /// </summary>
-    private static void OpenWeb(string url) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    private static void OpenWeb(string url) => Process.Start(Type.GetType("Mono.Runtime") is not null && RuntimeInformation.IsOSPlatform(OSPlatform.Linux)
+        ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }
+        : new ProcessStartInfo(url) { UseShellExecute = true });
 
     private void ShowInviteDialog()
     {

@@ -25,6 +25,9 @@ internal sealed class UiSession
     public List<string> Messages { get; } = new();
     public Queue<DialogResult> Answers { get; } = new();
     public Action<Form>? OnDialog { get; set; }
+    /// <summary>How long a message box stays open before it is answered, as a user reading it.</summary>
+    public TimeSpan AnswerDelay { get; set; }
+    private readonly Dictionary<Form, DateTime> messageShownAt = new();
     public static string DataFolder { get; private set; } = "";
 
     /// <summary>Starts with fresh per-user state, or keeps the previous session's when asked.</summary>
@@ -41,6 +44,12 @@ internal sealed class UiSession
         ExceptionDispatchInfo? failure = null;
         var thread = new Thread(() =>
         {
+            // Mono's WindowsFormsSynchronizationContext posts every continuation through one static
+            // control, made on the first UI thread; each session's thread gets its own, or the awaits
+            // of a second session in the same process never resume.
+            var invoker = new Control();
+            invoker.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, invoker);
             var session = new UiSession(preview);
             using var dialogs = new System.Windows.Forms.Timer { Interval = 100 };
             dialogs.Tick += (_, _) => session.AnswerDialogs();
@@ -58,6 +67,11 @@ internal sealed class UiSession
                 finally
                 {
                     session.Set("exitRequested", true);
+                    // Dialogs left open (a failed step) are closed, and the window leaves from its own
+                    // message loop: an exit asked for inside a modal loop ends only that loop.
+                    foreach (var open in Application.OpenForms.Cast<Form>().Where(form => form != session.Form).ToArray()) open.Close();
+                    for (var wait = 0; wait < 100 && Application.OpenForms.Count > 1; wait++) await Task.Delay(50);
+                    await Task.Delay(200);
                     Application.ExitThread();
                 }
             };
@@ -114,6 +128,8 @@ internal sealed class UiSession
         {
             if (dialog.GetType().Name == "MessageBoxForm")
             {
+                if (!messageShownAt.TryGetValue(dialog, out var shownAt)) messageShownAt[dialog] = shownAt = DateTime.UtcNow;
+                if (DateTime.UtcNow - shownAt < AnswerDelay) continue;
                 var text = dialog.GetType().GetField("msgbox_text", Members)?.GetValue(dialog) as string ?? "";
                 Messages.Add(dialog.Text + "：" + text);
                 var yesNo = dialog.Controls.OfType<Button>().Any(button => button.DialogResult == DialogResult.Yes);
