@@ -124,6 +124,8 @@ internal static class Program
         EventWaitHandle activateEvent,
         CancellationToken cancellationToken)
     {
+        // Not resumed on the UI thread: Main waits for this task after the message loop has
+        // ended, so a continuation posted to that loop would never run and Main would hang.
         await Task.Run(
             () =>
             {
@@ -149,7 +151,7 @@ internal static class Program
                     }
                 }
             },
-            cancellationToken);
+            cancellationToken).ConfigureAwait(false);
     }
 
     private static void SignalRunningInstance()

@@ -87,6 +87,47 @@ public class ClientCoreJobTests
     }
 
     [Fact]
+    public void HeroButtonConnectsFailsOverAndRecordsOrRefusesWithoutFailover()
+    {
+        UiSession.Run(async session =>
+        {
+            await session.Started();
+            session.Get<CheckBox>("smartFailoverBox").Checked = true;
+            await session.Select("新加坡");
+            Assert.Equal("sg-central", session.Selected());
+            var hero = session.Get<Button>("heroConnectButton");
+            session.Click(hero);
+            // sg-central answers gateway_unavailable; its same-name gateway takes over and says so.
+            await session.Dialog("原节点不可用，已切换到 新加坡。");
+            await session.Idle(connected: true);
+            Assert.Contains("\"regionId\": \"sg-backup\"", State());
+            Assert.Equal("隐私保护已开启", session.Get<Label>("statusBadge").Text);
+            Assert.Equal("断开", hero.Text);
+            Assert.Equal("LanvaNo - 已连接 新加坡", session.Get<NotifyIcon>("trayIcon").Text);
+            var samples = (Queue<double>)Property(session.Get<Control>("trafficChart"), "downloadSamples")!;
+            await session.Until(() => samples.Count(rate => rate > 0) >= 2, 15);
+            Assert.Matches(@"^连接时长：00:00:\d\d　下载：[\d.]+ (KB|MB)　上传：[\d.]+ (B|KB|MB)\n连接质量：(优质|良好|一般)　配置有效期：至 \d\d:\d\d$",
+                session.Get<Label>("connectionDetails").Text);
+
+            session.Click(hero);
+            await session.Idle(connected: false);
+            Assert.Matches("\"RegionId\": \"sg-backup\"[^}]*\"Ending\": \"用户断开\"", Read("connection-history.json"));
+        }, beforeStart: () => SignInThroughCore());
+
+        // A new launch has forgotten the failed gateway's cool-down; without failover it is refused.
+        UiSession.Run(async session =>
+        {
+            await session.Started();
+            session.Get<CheckBox>("smartFailoverBox").Checked = false;
+            await session.Select("新加坡");
+            Assert.Equal("sg-central", session.Selected());
+            session.Click(session.Get<Button>("heroConnectButton"));
+            await session.Shows("LanvaNo：节点网关暂时无法连接，请稍后重试或选择其他节点。");
+            Assert.False(session.Get<bool>("connected"));
+        }, keepData: true);
+    }
+
+    [Fact]
     public void QuickNodesPillAndSpeedRefreshSelectAndMeasure()
     {
         UiSession.Run(async session =>
@@ -294,6 +335,21 @@ public class ClientCoreJobTests
             await session.ProgramExit();
         }, keepData: true);
         Assert.Contains("\"connected\": false", State());
+
+        // The program's own process ends too (an unreachable proxy keeps the update offer away).
+        var startInfo = new ProcessStartInfo("mono", $"\"{GuiProcess.Executable}\"") { UseShellExecute = false };
+        startInfo.EnvironmentVariables["https_proxy"] = "http://127.0.0.1:9";
+        using var program = Process.Start(startInfo)!;
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!X11Window.Close("LanvaNo") && DateTime.UtcNow < deadline) Thread.Sleep(200);
+            Assert.True(program.WaitForExit(20_000), "the program kept running after its window closed");
+        }
+        finally
+        {
+            if (!program.HasExited) program.Kill();
+        }
     }
 
     [Fact]

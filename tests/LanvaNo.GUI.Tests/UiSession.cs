@@ -323,3 +323,47 @@ internal sealed class UiSession
         }
     }
 }
+
+/// <summary>Sends WM_DELETE_WINDOW, as a window manager's close box does, to top-level windows with a title.</summary>
+internal static class X11Window
+{
+    [StructLayout(LayoutKind.Sequential, Size = 192)]
+    private struct ClientMessage
+    {
+        public int Type;
+        public IntPtr Serial;
+        public int SendEvent;
+        public IntPtr Display, Window, MessageType;
+        public int Format;
+        public IntPtr Data0;
+    }
+
+    public static bool Close(string title)
+    {
+        var display = XOpenDisplay(IntPtr.Zero);
+        XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
+        var found = false;
+        for (var index = 0; index < count; index++)
+        {
+            var window = Marshal.ReadIntPtr(children, index * IntPtr.Size);
+            if (XFetchName(display, window, out var name) == 0 || Marshal.PtrToStringAnsi(name) != title) continue;
+            var message = new ClientMessage
+            {
+                Type = 33, Display = display, Window = window, Format = 32,
+                MessageType = XInternAtom(display, "WM_PROTOCOLS", false),
+                Data0 = XInternAtom(display, "WM_DELETE_WINDOW", false)
+            };
+            found = XSendEvent(display, window, false, IntPtr.Zero, ref message) != 0;
+        }
+        XCloseDisplay(display);
+        return found;
+    }
+
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+    [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+    [DllImport("libX11.so.6")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref ClientMessage message);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+}
