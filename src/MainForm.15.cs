@@ -427,18 +427,26 @@ internal sealed partial class MainForm : Form
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(preferencesPath)
-                ?? throw new InvalidOperationException("偏好设置目录无效。"));
-            // Written like the connection history: an interrupted write leaves the old file.
-            var temporaryPath = preferencesPath + ".tmp";
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(preferences,
-                new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
-            File.Move(temporaryPath, preferencesPath, true);
+            WriteJsonFile(preferencesPath, preferences);
         }
         catch (Exception ex)
         {
             AppendLog("保存偏好设置失败：" + ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Writes the JSON to a temporary file and moves it over the real one, so an interrupted write
+    /// leaves the previous file in place.
+    /// </summary>
+    private static void WriteJsonFile<T>(string path, T value)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)
+            ?? throw new InvalidOperationException("数据目录无效。"));
+        var temporaryPath = path + ".tmp";
+        File.WriteAllText(temporaryPath, JsonSerializer.Serialize(value,
+            new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
+        File.Move(temporaryPath, path, true);
     }
 
     private string ConnectionHistoryText()

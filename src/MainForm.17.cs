@@ -217,13 +217,7 @@ internal sealed partial class MainForm : Form
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(supportDraftPath)
-                ?? throw new InvalidOperationException("草稿目录无效。"));
-            // Written beside and then moved, so a crash mid-write keeps the previous draft.
-            var temporaryPath = supportDraftPath + ".tmp";
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(draft,
-                new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
-            File.Move(temporaryPath, supportDraftPath, true);
+            WriteJsonFile(supportDraftPath, draft);
         }
         catch (Exception)
         {
