@@ -270,6 +270,7 @@ sealed partial class MainForm
         }
 
         trayHintShown = true;
+        supportNotificationBalloonVisible = false;
         trayIcon.ShowBalloonTip(2500, "LanvaNo", "程序仍在系统托盘运行。右键托盘图标可以断开或退出。", ToolTipIcon.Info);
     }
 
@@ -617,6 +618,7 @@ sealed partial class MainForm
                 if (index > 0)
                 {
                     AppendLog($"备用节点连接成功：{candidate.Name}。");
+                    supportNotificationBalloonVisible = false;
                     trayIcon.ShowBalloonTip(2500, "LanvaNo", $"原节点不可用，已切换到 {candidate.Name}。", ToolTipIcon.Info);
                 }
                 return candidate;

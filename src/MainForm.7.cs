@@ -164,6 +164,7 @@ internal sealed partial class MainForm : Form
             AppendLog(result.Output);
             if (result.ExitCode != 0) throw new InvalidOperationException(result.Output);
             await RefreshConnectionTelemetryAsync();
+            supportNotificationBalloonVisible = false;
             trayIcon.ShowBalloonTip(1800, "LanvaNo", "VPN 配置已自动续期。", ToolTipIcon.Info);
         }
         catch (Exception error)

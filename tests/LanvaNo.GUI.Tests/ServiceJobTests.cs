@@ -116,10 +116,10 @@ public class ServiceJobTests
             Api(HttpMethod.Post, $"{Support}/admin/support/{id}/reply", new { message = "已定位问题，请重试" });
             session.Set("nextSupportNotificationCheckAt", DateTimeOffset.MinValue);
             await session.Until(() => balloons.Count > 0);
-            var balloon = balloons.Single();
-            string? Read(string field) => balloon.GetType().GetField(field, Hidden)!.GetValue(balloon) as string;
-            Assert.Equal(("客服已回复", subject), (Read("title"), Read("text")));
-            balloon.GetType().GetMethod("HandleMouseDown", Hidden)!.Invoke(balloon, new object[] { balloon, new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0) });
+            string? Read(Form balloon, string field) => balloon.GetType().GetField(field, Hidden)!.GetValue(balloon) as string;
+            void Press(Form balloon) => balloon.GetType().GetMethod("HandleMouseDown", Hidden)!.Invoke(balloon, new object[] { balloon, new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0) });
+            Assert.Equal(("客服已回复", subject), (Read(balloons.Single(), "title"), Read(balloons.Single(), "text")));
+            Press(balloons.Single());
             var dialog = await Opened(session, "在线客服");
             Assert.Equal("● 已回复", Item(All(dialog).OfType<ListView>().Single(), subject).Text);
             await Close(session, dialog);
@@ -128,6 +128,16 @@ public class ServiceJobTests
             session.Set("nextSupportNotificationCheckAt", DateTimeOffset.MinValue);
             await session.Until(() => session.Get<DateTimeOffset>("nextSupportNotificationCheckAt") > DateTimeOffset.UtcNow && !session.Get<bool>("supportNotificationCheckInProgress"));
             Assert.Single(balloons);
+
+            // A support balloon left alone gives way to the tray hint, whose click opens nothing.
+            Api(HttpMethod.Post, $"{Support}/admin/support/{id}/reply", new { message = "问题已修复" });
+            session.Set("nextSupportNotificationCheckAt", DateTimeOffset.MinValue);
+            await session.Until(() => balloons.Count == 2);
+            session.Form.Close();
+            await session.Until(() => balloons.Count == 3);
+            Assert.StartsWith("程序仍在系统托盘运行", Read(balloons[2], "text"));
+            Press(balloons[2]);
+            Assert.False(session.Form.Visible);
         }, beforeStart: () =>
         {
             ClientCoreJobTests.SignInThroughCore();
