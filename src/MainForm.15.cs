@@ -261,6 +261,14 @@ internal sealed partial class MainForm : Form
     private async Task RefreshAccountSummaryAsync()
     {
         var result = await RunClientAsync(["account"]);
+        // Only the core's own not-signed-in answer signs out; a timeout, a core error or a missing
+        // core keeps the session on screen, without account details.
+        if (result.ExitCode != 0 && !result.Output.Contains("not_authenticated", StringComparison.OrdinalIgnoreCase))
+        {
+            currentAccount = null;
+            return;
+        }
+
         currentAccount = result.ExitCode == 0
             ? JsonSerializer.Deserialize<AccountSnapshot>(result.Output, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             : null;

@@ -299,6 +299,22 @@ public class ClientCoreJobTests
             await SupportCategory(subscription, "申请购买或升级套餐", "升级套餐");
             await SupportCategory(subscription, "充值与账单客服", "付款与账单");
             subscription.Close();
+
+            // A core that fails for another reason than a lost sign-in leaves the user signed in.
+            var accounts = Path.Combine(AppContext.BaseDirectory, "accounts.json");
+            File.Move(accounts, accounts + ".aside");
+            try
+            {
+                session.Click(session.Get<Button>("walletButton"));
+                await session.Shows("LanvaNo：订阅信息暂时无法同步，请稍后重试。");
+                await session.Menu("个人中心");
+                await session.Shows("LanvaNo：账户资料暂时无法同步，请稍后重试。");
+                Assert.True(session.Get<bool>("authenticated"));
+            }
+            finally
+            {
+                File.Move(accounts + ".aside", accounts);
+            }
         }, beforeStart: () => SignInThroughCore());
     }
 
@@ -368,6 +384,7 @@ public class ClientCoreJobTests
 
             // A tunnel the core drops comes back through auto-reconnect.
             await session.Connect("香港");
+            Assert.False((await session.Menu("安全握手测试")).Enabled);
             var connectedAt = Regex.Match(State(), "\"connectedAt\": \"[^\"]+\"").Value;
             EditState("\"connected\": true", "\"connected\": false");
             await session.Until(() => State().Contains("\"connected\": true") && !State().Contains(connectedAt), 30);

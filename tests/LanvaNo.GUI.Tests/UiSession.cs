@@ -251,8 +251,8 @@ internal sealed class UiSession
         }
     }));
 
-    /// <summary>Opens the account menu (built anew on each click) and clicks one entry.</summary>
-    public async Task Menu(string text, [CallerLineNumber] int line = 0)
+    /// <summary>Opens the account menu (built anew on each click) and clicks one entry if it is enabled.</summary>
+    public async Task<ToolStripMenuItem> Menu(string text, [CallerLineNumber] int line = 0)
     {
         var button = Get<Button>("accountMenuButton");
         await Until(() => button.Enabled && Form.Visible, line: line);
@@ -261,7 +261,8 @@ internal sealed class UiSession
         var menu = toolStrips.Select(reference => reference.Target).OfType<ContextMenuStrip>().Last(strip => strip.Visible);
         var item = menu.Items.OfType<ToolStripMenuItem>().First(entry => entry.Text == text);
         menu.Close();
-        Click(item);
+        if (item.Enabled) Click(item);
+        return item;
     }
 
     public void TrayMenu(string text) =>
