@@ -43,10 +43,9 @@ internal sealed partial class MainForm : Form
                 item.TryGetProperty("available", out var available) && available.ValueKind == JsonValueKind.True);
         }
 
-        // The platform field is fixed to "windows" rather than read from the JSON.
         return new SupportDiagnosticSnapshot(
             ReadString(root, "clientVersion"),
-            "windows",
+            ReadString(root, "platform"),
             ReadString(root, "operatingSystem"),
             ReadString(root, "architecture"),
             ReadBoolean(root, "administrator"),

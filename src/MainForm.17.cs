@@ -12,7 +12,7 @@ namespace LanvaNo.GUI;
 internal sealed partial class MainForm : Form
 {
     /// <summary>
-    /// Shared by every thread that writes or reads the event log, so a trim never races an append.
+    /// Shared by every thread that writes or reads the event log, so two appends never interleave.
     /// </summary>
     private static readonly object DiagnosticEventLogLock = new();
     private static readonly string DiagnosticEventLogPath = Path.Combine(
@@ -24,13 +24,8 @@ internal sealed partial class MainForm : Form
         var trimmed = (status ?? string.Empty).Trim();
         return trimmed.ToLowerInvariant() switch
         {
-            "" => "未知",
-            "open" or "pending" or "new" => "待处理",
-            "in_progress" or "processing" => "处理中",
-            "answered" or "replied" => "已回复",
-            "waiting_user" or "awaiting_user" => "待补充",
-            "resolved" => "已解决",
-            "closed" => "已关闭",
+            "open" => "待处理",
+            "answered" => "已回复",
             // A status the service adds later is still shown rather than hidden.
             _ => trimmed
         };
@@ -60,10 +55,8 @@ internal sealed partial class MainForm : Form
 
         return (ticket.Status ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "answered" or "replied" => Primary,
-            "open" or "pending" or "new" or "waiting_user" or "awaiting_user" => Warning,
-            "in_progress" or "processing" => Color.FromArgb(117, 172, 224),
-            "resolved" or "closed" => TextMuted,
+            "answered" => Primary,
+            "open" => Warning,
             _ => TextPrimary
         };
     }
@@ -76,13 +69,11 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// The service marks the user's own messages as "user"; anything written from the admin side
-    /// counts as staff, whichever name the back office uses for it.
+    /// The service marks the user's own messages as "user" and staff replies as "admin".
     /// </summary>
     private static bool IsSupportStaffMessage(SupportMessageSnapshot? message)
     {
-        return message is not null
-            && (message.Sender ?? string.Empty).Trim().ToLowerInvariant() is "admin" or "support" or "staff" or "agent";
+        return message is not null && message.Sender == "admin";
     }
 
     private async Task PostTicketReplyAsync(string ticketId, string body)
@@ -111,19 +102,9 @@ internal sealed partial class MainForm : Form
                 return statusText;
             }
 
+            // The service answers {"error": "..."}.
             using var document = JsonDocument.Parse(body);
-            if (document.RootElement.ValueKind != JsonValueKind.Object)
-            {
-                return statusText;
-            }
-
-            // The service answers {"error": "..."}; some gateways in front of it use "message".
             var error = RequiredElementString(document.RootElement, "error");
-            if (error.Length == 0)
-            {
-                error = RequiredElementString(document.RootElement, "message");
-            }
-
             return error.Length > 0 ? error : statusText;
         }
         catch (Exception)
@@ -192,19 +173,9 @@ internal sealed partial class MainForm : Form
                 return null;
             }
 
-            var draft = JsonSerializer.Deserialize<SupportDraft>(
+            return JsonSerializer.Deserialize<SupportDraft>(
                 File.ReadAllText(supportDraftPath, Encoding.UTF8),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (draft is null)
-            {
-                return null;
-            }
-
-            // The request id is the idempotency key; a draft without one gets a fresh key rather
-            // than sending an empty header.
-            return string.IsNullOrWhiteSpace(draft.RequestId)
-                ? draft with { RequestId = Guid.NewGuid().ToString("N") }
-                : draft;
         }
         catch (Exception)
         {
@@ -320,14 +291,7 @@ internal sealed partial class MainForm : Form
     {
         try
         {
-            var json = new ReadOnlyMemory<byte>(report);
-            // A BOM is valid in a file but not to the JSON reader.
-            if (report.Length >= 3 && report[0] == 0xEF && report[1] == 0xBB && report[2] == 0xBF)
-            {
-                json = json.Slice(3);
-            }
-
-            using var document = JsonDocument.Parse(json);
+            using var document = JsonDocument.Parse(report);
             using var buffer = new MemoryStream();
             using (var writer = new Utf8JsonWriter(buffer, new JsonWriterOptions
             {
@@ -529,12 +493,8 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    private static bool ReadBoolean(JsonElement element, string name)
-    {
-        // Some client builds write flags as "true"/"false" strings; both forms count.
-        var text = ReadString(element, name);
-        return bool.TryParse(text, out var value) ? value : text == "1";
-    }
+    private static bool ReadBoolean(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object && ElementBooleanValue(element, name);
 
     private async Task ExportDiagnosticsAsync()
     {
@@ -577,7 +537,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Callable from any thread; the lock keeps appends and trims from interleaving.
+    /// Callable from any thread; the lock keeps appends from interleaving.
     /// </summary>
     private void WriteDiagnosticEvent(string message)
     {
@@ -593,15 +553,6 @@ internal sealed partial class MainForm : Form
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(DiagnosticEventLogPath)!);
                 File.AppendAllText(DiagnosticEventLogPath, line, new UTF8Encoding(false));
-                if (new FileInfo(DiagnosticEventLogPath).Length <= 256 * 1024)
-                {
-                    return;
-                }
-
-                // Past 256 KB the older half goes, cut at a line break so no event is torn.
-                var text = File.ReadAllText(DiagnosticEventLogPath, Encoding.UTF8);
-                var cut = text.IndexOf('\n', Math.Max(0, text.Length - 128 * 1024));
-                File.WriteAllText(DiagnosticEventLogPath, cut < 0 ? string.Empty : text.Substring(cut + 1), new UTF8Encoding(false));
             }
         }
         catch (Exception)
@@ -659,14 +610,10 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            // Ids still on the server are kept whatever the cap, or trimming would bring them
-            // back as new; ids of deleted tickets age out first.
-            var currentIds = staffMessages.Select(message => message.Id).Distinct(StringComparer.Ordinal).ToList();
-            var retained = seen
-                .Where(id => !firstCheck && !currentIds.Contains(id, StringComparer.Ordinal))
-                .Concat(currentIds)
+            preferences.SeenSupportMessageIds = (firstCheck ? [] : seen)
+                .Concat(staffMessages.Select(message => message.Id))
+                .Distinct(StringComparer.Ordinal)
                 .ToList();
-            preferences.SeenSupportMessageIds = retained.Skip(Math.Max(0, retained.Count - Math.Max(500, currentIds.Count))).ToList();
             preferences.SupportNotificationAccountId = accountId;
             preferences.SupportNotificationsInitialized = true;
             SavePreferences();

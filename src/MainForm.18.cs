@@ -16,14 +16,6 @@ internal sealed partial class MainForm : Form
         {
             "" => "未订阅",
             "free" => "免费计划",
-            "trial" => "试用版",
-            "basic" => "基础版",
-            "pro_monthly" => "专业版（月付）",
-            "pro_quarterly" => "专业版（季付）",
-            "pro_yearly" => "专业版（年付）",
-            "family" => "家庭版",
-            "family_yearly" => "家庭版（年付）",
-            "team" => "团队版",
             // A plan the service adds later is shown by its id rather than as nothing.
             _ => trimmed
         };
@@ -131,8 +123,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Downloads, checks and starts the installer; true once it runs. Every refusal deletes what
-    /// was downloaded, so a rejected file is never left where the user might run it by hand.
+    /// Downloads, checks and starts the installer; true once it runs.
     /// </summary>
     private async Task<bool> InstallUpdateAsync(ReleaseManifest release)
     {
@@ -142,103 +133,77 @@ internal sealed partial class MainForm : Form
         var folder = Path.Combine(Path.GetTempPath(), "LanvaNo-Update-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var installerPath = Path.Combine(folder, $"LanvaNo-Setup-{version}.exe");
-        void Discard()
+        AppendLog($"正在下载 LanvaNo {release.Version}……");
+        using (var response = await downloadHttpClient.GetAsync(release.InstallerUrl, HttpCompletionOption.ResponseHeadersRead))
         {
-            try { Directory.Delete(folder, true); } catch { }
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new InvalidOperationException($"安装包下载失败（HTTP {(int)response.StatusCode}）。");
+            }
+
+            using var source = await response.Content.ReadAsStreamAsync();
+            using var target = File.Create(installerPath);
+            await source.CopyToAsync(target);
         }
 
-        try
+        if (new FileInfo(installerPath).Length != release.Size)
         {
-            AppendLog($"正在下载 LanvaNo {release.Version}……");
-            using (var response = await downloadHttpClient.GetAsync(release.InstallerUrl, HttpCompletionOption.ResponseHeadersRead))
-            {
-                if (!response.IsSuccessStatusCode)
-                {
-                    throw new InvalidOperationException($"安装包下载失败（HTTP {(int)response.StatusCode}）。");
-                }
-
-                using var source = await response.Content.ReadAsStreamAsync();
-                using var target = File.Create(installerPath);
-                await source.CopyToAsync(target);
-            }
-
-            if (new FileInfo(installerPath).Length != release.Size)
-            {
-                Discard();
-                ShowMessage("安装包大小不符，已拒绝安装。请稍后重试，或从官网下载。", error: true);
-                return false;
-            }
-
-            // Hashing a large file is kept off the UI thread.
-            var actualHash = await Task.Run(() =>
-            {
-                using var stream = File.OpenRead(installerPath);
-                return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-            });
-            if (!string.Equals(actualHash, release.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
-            {
-                Discard();
-                ShowMessage("安装包校验失败，已拒绝安装。请稍后重试，或从官网下载。", error: true);
-                return false;
-            }
-
-            // The signature is checked in a separate process, so a certificate parser that
-            // crashes or hangs on a hostile file cannot take the window down with it.
-            var errorFile = Path.Combine(folder, "signature-error.txt");
-            static string Quote(string value) => "\"" + value + "\"";
-            var verifyArguments = string.Join(" ", new[]
-            {
-                "--verify-update-signature", Quote(installerPath), Quote(version), Quote(errorFile)
-            });
-            var startInfo = Type.GetType("Mono.Runtime") is null
-                ? new ProcessStartInfo(Application.ExecutablePath, verifyArguments)
-                : new ProcessStartInfo("mono", Quote(Application.ExecutablePath) + " " + verifyArguments);
-            startInfo.UseShellExecute = false;
-            startInfo.CreateNoWindow = true;
-            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            AppendLog("正在验证安装包签名……");
-            int exitCode;
-            using (var verifier = Process.Start(startInfo) ?? throw new InvalidOperationException("无法启动签名验证。"))
-            using (var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2)))
-            {
-                try
-                {
-                    await verifier.WaitForExitAsync(timeout.Token);
-                }
-                catch (OperationCanceledException)
-                {
-                    try { verifier.Kill(); } catch { }
-                    throw new InvalidOperationException("安装包签名验证超时。");
-                }
-
-                exitCode = verifier.ExitCode;
-            }
-
-            if (exitCode != 0)
-            {
-                var reason = exitCode == 42 && File.Exists(errorFile)
-                    ? File.ReadAllText(errorFile, Encoding.UTF8).Trim()
-                    : "";
-                Discard();
-                ShowMessage("安装包签名验证未通过，已拒绝安装："
-                    + (reason.Length > 0 ? reason : $"验证程序异常退出（代码 {exitCode}）。"), error: true);
-                return false;
-            }
-
-            AppendLog($"安装包已通过校验，正在启动 LanvaNo {release.Version} 安装程序。");
-            // Under Mono a managed installer is handed to the runtime by Process.Start itself.
-            using (Process.Start(new ProcessStartInfo(installerPath)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = folder
-            }))
-            {
-            }
+            ShowMessage("安装包大小不符，已拒绝安装。请稍后重试，或从官网下载。", error: true);
+            return false;
         }
-        catch
+
+        // Hashing a large file is kept off the UI thread.
+        var actualHash = await Task.Run(() =>
         {
-            Discard();
-            throw;
+            using var stream = File.OpenRead(installerPath);
+            return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+        });
+        if (!string.Equals(actualHash, release.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+        {
+            ShowMessage("安装包校验失败，已拒绝安装。请稍后重试，或从官网下载。", error: true);
+            return false;
+        }
+
+        // The signature is checked in a separate process, so a certificate parser that
+        // crashes on a hostile file cannot take the window down with it.
+        var errorFile = Path.Combine(folder, "signature-error.txt");
+        static string Quote(string value) => "\"" + value + "\"";
+        var verifyArguments = string.Join(" ", new[]
+        {
+            "--verify-update-signature", Quote(installerPath), Quote(version), Quote(errorFile)
+        });
+        var startInfo = Type.GetType("Mono.Runtime") is null
+            ? new ProcessStartInfo(Application.ExecutablePath, verifyArguments)
+            : new ProcessStartInfo("mono", Quote(Application.ExecutablePath) + " " + verifyArguments);
+        startInfo.UseShellExecute = false;
+        startInfo.CreateNoWindow = true;
+        startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+        AppendLog("正在验证安装包签名……");
+        int exitCode;
+        using (var verifier = Process.Start(startInfo) ?? throw new InvalidOperationException("无法启动签名验证。"))
+        {
+            await verifier.WaitForExitAsync();
+            exitCode = verifier.ExitCode;
+        }
+
+        if (exitCode != 0)
+        {
+            var reason = exitCode == 42 && File.Exists(errorFile)
+                ? File.ReadAllText(errorFile, Encoding.UTF8).Trim()
+                : "";
+            ShowMessage("安装包签名验证未通过，已拒绝安装："
+                + (reason.Length > 0 ? reason : $"验证程序异常退出（代码 {exitCode}）。"), error: true);
+            return false;
+        }
+
+        AppendLog($"安装包已通过校验，正在启动 LanvaNo {release.Version} 安装程序。");
+        // Under Mono a managed installer is handed to the runtime by Process.Start itself.
+        using (Process.Start(new ProcessStartInfo(installerPath)
+        {
+            UseShellExecute = false,
+            WorkingDirectory = folder
+        }))
+        {
         }
 
         return true;
@@ -251,11 +216,6 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal static void VerifyInstallerAuthenticode(string installerPath, string version)
     {
-        if (!File.Exists(installerPath))
-        {
-            throw new InvalidOperationException("找不到要验证签名的安装包。");
-        }
-
         X509Certificate2 signer;
         try
         {

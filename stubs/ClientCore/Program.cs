@@ -270,11 +270,12 @@ internal static class Program
         var regions = TryLoad(LoadRegions);
         var account = accounts?.FirstOrDefault(item => item.Id == state.AccountId);
         var authenticated = state.AccountId is not null && (accounts is null || account is not null);
-        var region = state.Connected ? regions?.FirstOrDefault(item => item.Id == state.RegionId) : null;
         var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         return new
         {
             ClientVersion = typeof(Program).Assembly.GetName().Version?.ToString() ?? "",
+            Platform = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "windows"
+                : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? "macos" : "linux",
             OperatingSystem = Environment.OSVersion.VersionString,
             Architecture = Environment.Is64BitOperatingSystem ? "x64" : "x86",
             Administrator = IsAdministrator(),
@@ -284,13 +285,8 @@ internal static class Program
             WireGuardRunning = state.Connected,
             Authenticated = authenticated,
             EmailVerified = account?.EmailVerified ?? false,
-            Email = authenticated ? account?.Email ?? state.Email ?? "" : "",
-            state.DeviceId,
             ConnectionRegion = state.Connected ? state.RegionId ?? "" : "",
-            Endpoint = region is null ? "" : $"{region.ProbeHost}:{region.ProbePort}",
-            // Stands for the device's WireGuard public key: 32 bytes, base64, stable per device.
-            PublicKey = Convert.ToBase64String(Sha256(state.DeviceId ?? "")),
-            Regions = (regions ?? []).Select(item => new { item.Id, item.Available }).ToList(),
+            Regions = (regions ?? []).Select(item => new { item.Available }).ToList(),
             LatestHandshake = state.Connected ? LatestHandshake(state, DateTimeOffset.UtcNow) : null
         };
     }

@@ -7,15 +7,13 @@ setup.sh makes its certificate and maps the three names to 127.0.0.1. Every answ
 from the request and the stored state: tickets in $LANVANO_STUB_STATE/tickets.json, releases in
 $LANVANO_STUB_RELEASES (default $LANVANO_STUB_STATE/releases/<version>/LanvaNo-Setup-<version>.exe).
 
-By hand (from this machine only):
+By hand:
   curl -X POST https://support-portal.example/admin/support/<id>/reply -d '{"message":"..."}'
   curl -X POST https://www.product-site.example/admin/releases/publish
 """
 
 import datetime
 import hashlib
-import html
-import ipaddress
 import json
 import os
 import re
@@ -227,12 +225,6 @@ class ReleaseShelf:
             return self.manifest
 
 
-def page(title, body_html):
-    return ("<!doctype html>\n<html lang=\"zh-CN\"><head><meta charset=\"utf-8\"><title>%s</title></head>\n"
-            "<body><!-- stand-in product site for development and tests -->\n%s\n</body></html>\n"
-            % (html.escape(title), body_html)).encode("utf-8")
-
-
 # --- HTTP -----------------------------------------------------------------------------------
 
 class Handler(BaseHTTPRequestHandler):
@@ -252,8 +244,7 @@ class Handler(BaseHTTPRequestHandler):
         for name, value in (extra or {}).items():
             self.send_header(name, value)
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
     def send_json(self, status, obj):
         data = json.dumps(obj, ensure_ascii=False).encode("utf-8")
@@ -282,26 +273,10 @@ class Handler(BaseHTTPRequestHandler):
             raise ApiError(400, "请求内容必须是 JSON 对象")
         return body
 
-    def require_loopback(self):
-        if not ipaddress.ip_address(self.client_address[0]).is_loopback:
-            raise ApiError(403, "仅允许本机访问管理接口")
-
     def do_GET(self):
         self.dispatch()
 
-    def do_HEAD(self):
-        self.dispatch()
-
     def do_POST(self):
-        self.dispatch()
-
-    def do_PUT(self):
-        self.dispatch()
-
-    def do_DELETE(self):
-        self.dispatch()
-
-    def do_PATCH(self):
         self.dispatch()
 
     def dispatch(self):
@@ -314,7 +289,7 @@ class Handler(BaseHTTPRequestHandler):
             route = {SUPPORT_HOST: self.support, IP_HOST: self.exit_ip, SITE_HOST: self.site}.get(host)
             if route is None:
                 raise ApiError(404, "未知主机：%s" % (host or "(无)"))
-            route(url.path, urllib.parse.parse_qs(url.query), raw)
+            route(url.path, raw)
         except ApiError as e:
             self.send_json(e.status, {"error": e.message})
         except (ConnectionError, ssl.SSLError):
@@ -323,30 +298,21 @@ class Handler(BaseHTTPRequestHandler):
             self.log_error("internal error: %r", e)
             self.send_json(500, {"error": "服务器内部错误"})
 
-    def method(self, *allowed):
-        if self.command not in allowed and not (self.command == "HEAD" and "GET" in allowed):
-            raise ApiError(405, "不支持的请求方法：%s" % self.command)
-
     # support-portal.example
-    def support(self, path, query, raw):
+    def support(self, path, raw):
         parts = [p for p in path.split("/") if p]
         if parts == ["api", "support-config"]:
-            self.method("GET")
             self.send_json(200, {"support": {"telegramLabel": "Telegram 客服群（测试）",
                                              "telegramUrl": "https://t.me/lanvano_stub_support"}})
         elif parts == ["api", "support"]:
-            self.method("GET", "POST")
             if self.command == "POST":
                 self.create_ticket(raw)
             else:
                 self.send_json(200, {"tickets": TICKETS.listing()})
         elif len(parts) == 4 and parts[:2] == ["api", "support"] and parts[3] == "messages":
-            self.method("POST")
             message = validate_reply(self.json_body(raw), 2)
             self.send_json(200, TICKETS.append(parts[2], "user", message))
         elif len(parts) == 4 and parts[:2] == ["admin", "support"] and parts[3] == "reply":
-            self.method("POST")
-            self.require_loopback()
             message = validate_reply(self.json_body(raw), 1)
             self.send_json(200, TICKETS.append(parts[2], "admin", message))
         else:
@@ -356,57 +322,30 @@ class Handler(BaseHTTPRequestHandler):
         key = (self.headers.get("Idempotency-Key") or "").strip()
         if not key:
             raise ApiError(400, "缺少 Idempotency-Key 请求头")
-        if len(key) > 200:
-            raise ApiError(400, "Idempotency-Key 过长")
         fields = validate_ticket(self.json_body(raw))
         ticket, created = TICKETS.create(key, *fields)
         self.send_json(201 if created else 200, ticket)
 
     # api64.ipify.org
-    def exit_ip(self, path, query, raw):
+    def exit_ip(self, path, raw):
         if path not in ("", "/"):
             raise ApiError(404, "未找到：%s" % path)
-        self.method("GET")
-        ip = self.client_address[0]
-        if query.get("format", [""])[0] == "json":
-            self.send_json(200, {"ip": ip})
-        else:
-            self.send_bytes(200, "text/plain; charset=utf-8", ip.encode("ascii"))
+        self.send_json(200, {"ip": self.client_address[0]})
 
     # www.product-site.example
-    def site(self, path, query, raw):
+    def site(self, path, raw):
         parts = [p for p in path.split("/") if p]
         manifest = RELEASES_SHELF.current()
-        if not parts:
-            self.method("GET")
-            latest = ("<p>最新版本：<a href=\"/releases/%s\">%s</a>（%s 字节）</p>"
-                      % (html.escape(manifest["version"]), html.escape(manifest["version"]), manifest["size"])
-                      if manifest else "<p>暂无发布版本</p>")
-            self.send_bytes(200, "text/html; charset=utf-8",
-                            page("LanvaNo", "<h1>LanvaNo</h1>\n<p>基于 WireGuard 的安全网络连接。</p>\n" + latest))
-        elif parts == ["releases", "latest.json"]:
-            self.method("GET")
+        if parts == ["releases", "latest.json"]:
             if manifest is None:
                 raise ApiError(404, "暂无发布版本")
             self.send_json(200, manifest)
-        elif len(parts) == 2 and parts[0] == "releases" and VERSION_RE.match(parts[1]):
-            self.method("GET")
-            folder = os.path.join(RELEASES, parts[1])
-            if not os.path.isdir(folder):
-                raise ApiError(404, "版本不存在：%s" % parts[1])
-            files = "".join("<li><a href=\"/downloads/%s/%s\">%s</a></li>" % (
-                parts[1], urllib.parse.quote(n), html.escape(n)) for n in sorted(os.listdir(folder)))
-            self.send_bytes(200, "text/html; charset=utf-8",
-                            page("LanvaNo " + parts[1], "<h1>LanvaNo %s</h1>\n<ul>%s</ul>" % (parts[1], files)))
         elif parts == ["admin", "releases", "publish"]:
-            self.method("POST")
-            self.require_loopback()
             manifest = RELEASES_SHELF.publish()
             if manifest is None:
                 raise ApiError(404, "暂无发布版本")
             self.send_json(200, manifest)
         elif len(parts) == 3 and parts[0] == "downloads":
-            self.method("GET")
             self.download(parts[1], urllib.parse.unquote(parts[2]))
         else:
             raise ApiError(404, "未找到：%s" % path)
@@ -427,14 +366,13 @@ class Handler(BaseHTTPRequestHandler):
             self.send_header("Content-Length", str(size))
             self.send_header("Content-Disposition", "attachment; filename=\"%s\"" % name)
             self.end_headers()
-            if self.command != "HEAD":
-                sent = 0
-                for chunk in iter(lambda: f.read(65536), b""):
-                    chunk = chunk[:size - sent]
-                    self.wfile.write(chunk)
-                    sent += len(chunk)
-                    if sent >= size:
-                        break
+            sent = 0
+            for chunk in iter(lambda: f.read(65536), b""):
+                chunk = chunk[:size - sent]
+                self.wfile.write(chunk)
+                sent += len(chunk)
+                if sent >= size:
+                    break
 
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s [%s] %s\n" % (now_iso(), self.client_address[0],
