@@ -385,8 +385,11 @@ internal sealed partial class MainForm : Form
         menu.Items.Add("检测出口 IP", null, async (_, _) => await ShowPublicIPAsync());
         menu.Items.Add("保护预检", null, async (_, _) => await RunProtectionReadinessAsync());
         menu.Items.Add("泄漏自检", null, async (_, _) => await RunLeakCheckAsync());
-        // Follows the handshake test's own availability: never while connected.
-        menu.Items.Add("安全握手测试", null, async (_, _) => await TestConnectionAsync()).Enabled = testButton.Enabled;
+        // Follows the handshake test's own availability: never while connected. Dimmed by hand like
+        // the status entry, since Mono draws a disabled entry in the menu's fore colour.
+        var handshakeTest = menu.Items.Add("安全握手测试", null, async (_, _) => await TestConnectionAsync());
+        handshakeTest.Enabled = testButton.Enabled;
+        handshakeTest.ForeColor = testButton.Enabled ? TextPrimary : TextMuted;
         menu.Items.Add("个人中心", null, async (_, _) => await ShowAccountCenterAsync());
         if (authenticated)
         {
