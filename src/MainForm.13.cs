@@ -34,18 +34,10 @@ internal sealed partial class MainForm : Form
         try
         {
             if (!silent) statusLabel.Text = "正在同步工单……";
-            using var response = await httpClient.GetAsync("https://support-portal.example/api/support");
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new InvalidOperationException(await ApiError(response, "工单同步失败"));
-            }
-            var parsed = JsonSerializer.Deserialize<TicketListResponse>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true
-            });
             // A null or empty response yields an empty list rather than an error.
+            var latest = await GetSupportTicketsAsync();
             tickets.Clear();
-            tickets.AddRange(parsed?.Tickets ?? []);
+            tickets.AddRange(latest);
             ticketList.BeginUpdate();
             ticketList.Items.Clear();
             foreach (var ticket in tickets)

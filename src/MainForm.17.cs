@@ -76,6 +76,23 @@ internal sealed partial class MainForm : Form
         return message is not null && message.Sender == "admin";
     }
 
+    /// <summary>
+    /// The user's tickets from the support service; a null answer is an empty list.
+    /// </summary>
+    private async Task<List<SupportTicketSnapshot>> GetSupportTicketsAsync()
+    {
+        using var response = await httpClient.GetAsync("https://support-portal.example/api/support");
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new InvalidOperationException(await ApiError(response, "工单同步失败"));
+        }
+
+        return JsonSerializer.Deserialize<TicketListResponse>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions
+        {
+            PropertyNameCaseInsensitive = true
+        })?.Tickets ?? [];
+    }
+
     private async Task PostTicketReplyAsync(string ticketId, string body)
     {
         using var content = new StringContent(
@@ -573,16 +590,7 @@ internal sealed partial class MainForm : Form
         var accountId = currentAccount.Id ?? string.Empty;
         try
         {
-            using var response = await httpClient.GetAsync("https://support-portal.example/api/support");
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new InvalidOperationException(await ApiError(response, "工单同步失败"));
-            }
-
-            var parsed = JsonSerializer.Deserialize<TicketListResponse>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions
-            {
-                PropertyNameCaseInsensitive = true
-            });
+            var tickets = await GetSupportTicketsAsync();
             // The user may have signed out or switched accounts while the request was out; the
             // answer then belongs to nobody on screen.
             if (!authenticated || currentAccount is null || currentAccount.Id != accountId)
@@ -590,7 +598,7 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            var staffMessages = (parsed?.Tickets ?? [])
+            var staffMessages = tickets
                 .Where(ticket => ticket is not null)
                 .SelectMany(ticket => (ticket.Messages ?? [])
                     .Where(message => IsSupportStaffMessage(message) && !string.IsNullOrWhiteSpace(message.Id))
