@@ -275,14 +275,9 @@ internal sealed partial class MainForm : Form
                 DeleteConnectionHistoryFile();
                 return;
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(connectionHistoryPath)
-                ?? throw new InvalidOperationException("连接记录目录无效。"));
-            // The JSON is written to a temporary file and then moved over the real one. An
-            // interrupted write then leaves the previous file in place.
-            var temporaryPath = connectionHistoryPath + ".tmp";
-            File.WriteAllText(temporaryPath, JsonSerializer.Serialize(connectionHistory,
-                new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
-            File.Move(temporaryPath, connectionHistoryPath, true);
+            // Temporary file, then moved over the real one, so an interrupted write leaves the
+            // previous file in place.
+            WriteJsonFile(connectionHistoryPath, connectionHistory);
         }
         catch (Exception ex)
         {
