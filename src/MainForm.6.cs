@@ -569,7 +569,16 @@ internal sealed partial class MainForm : Form
             record.ReceiveBytes.ToString(), record.SendBytes.ToString(), CsvCell(record.Ending))));
         // The UTF-8 byte order mark and CRLF line endings let spreadsheet programs read the
         // Chinese headers correctly.
-        File.WriteAllText(dialog.FileName, string.Join("\r\n", lines) + "\r\n", new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, string.Join("\r\n", lines) + "\r\n", new UTF8Encoding(true));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            AppendLog("连接记录 CSV 导出失败：" + error.Message);
+            ShowMessage("连接记录导出失败：" + ReadableError(error.Message), true);
+            return;
+        }
         AppendLog("连接记录 CSV 已导出：" + dialog.FileName);
         ShowMessage("连接记录已导出。CSV 不包含访问网站、DNS、真实 IP、密码、令牌或密钥。", false);
     }

@@ -30,6 +30,7 @@ internal sealed partial class MainForm : Form
     private readonly Label statusBadge = new();
     private readonly Label subscriptionSummary = new();
     private readonly Button accountMenuButton = new();
+    private ContextMenuStrip? accountMenu;
     private readonly Button shareButton = new();
     private readonly Button helpButton = new();
     private readonly Button supportButton = new();
@@ -359,7 +360,9 @@ internal sealed partial class MainForm : Form
 
     private async Task ShowAccountMenuAsync()
     {
-        var menu = new ContextMenuStrip
+        // The menu is built anew on each click; the previous one, long closed, is released here.
+        accountMenu?.Dispose();
+        var menu = accountMenu = new ContextMenuStrip
         {
             BackColor = Card,
             ForeColor = TextPrimary,

@@ -235,6 +235,10 @@ public class ClientCoreJobTests
             await session.SaveAs("导出 LanvaNo 连接记录", csv);
             await session.Shows("连接记录已导出");
             Assert.EndsWith("\"香港\",\"hk-hongkong\",3600,2048,1024,\"用户断开\"", File.ReadAllLines(csv)[1]);
+            // A name under a file cannot be written: the export says so instead of failing the window.
+            session.Press(history, "导出 CSV");
+            await session.SaveAs("导出 LanvaNo 连接记录", Path.Combine(csv, "history.csv"));
+            await session.Shows("连接记录导出失败");
             // Declining to turn history off keeps the running session, recorded from its start.
             session.Answers.Enqueue(DialogResult.No);
             Box(history, "保存本地连接记录").Checked = false;
