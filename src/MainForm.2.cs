@@ -389,7 +389,7 @@ internal sealed partial class MainForm : Form
                 if (!closingSupport)
                 {
                     statusLabel.Text = "追问发送失败";
-                    // The failed reply stays in the box, so the button is offered again for a retry.
+                    // The button follows the selection again, as the list's handler sets it, so a retry is possible.
                     sendReply.Enabled = ticketList.SelectedItems.Count == 1;
                     MessageBox.Show("追问暂时无法发送：" + ReadableError(ex.Message), "Cyvofen", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
