@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace LanvaNo.GUI;
 
-sealed partial class MainForm
+internal sealed partial class MainForm : Form
 {
     private void ShowRouteStrategyDialog()
     {
@@ -59,7 +59,7 @@ sealed partial class MainForm
             TextAlign = ContentAlignment.BottomLeft
         }, 0, 3);
 
-        var routes = new ComboBox
+        var fixedRegionBox = new ComboBox
         {
             Dock = DockStyle.Fill,
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -69,13 +69,13 @@ sealed partial class MainForm
         };
         // Offers the same RegionOption instances shown in the main region list. If the saved
         // region is not found, the first entry is used, or nothing when the list is empty.
-        routes.Items.AddRange(regionBox.Items.Cast<RegionOption>().ToArray());
-        routes.SelectedItem = routes.Items.Cast<RegionOption>()
+        fixedRegionBox.Items.AddRange(regionBox.Items.Cast<RegionOption>().ToArray());
+        fixedRegionBox.SelectedItem = fixedRegionBox.Items.Cast<RegionOption>()
             .FirstOrDefault(x => x.Id == preferences.PreferredRegionId)
-            ?? routes.Items.Cast<object>().FirstOrDefault();
-        routes.Enabled = fixedRoute.Checked;
-        fixedRoute.CheckedChanged += (_, _) => routes.Enabled = fixedRoute.Checked;
-        layout.Controls.Add(routes, 0, 4);
+            ?? fixedRegionBox.Items.Cast<object>().FirstOrDefault();
+        fixedRegionBox.Enabled = fixedRoute.Checked;
+        fixedRoute.CheckedChanged += (_, _) => fixedRegionBox.Enabled = fixedRoute.Checked;
+        layout.Controls.Add(fixedRegionBox, 0, 4);
         layout.Controls.Add(new Label
         {
             Text = "智能线路会综合入口延迟、节点可用性和容量自动推荐；固定线路始终优先使用你选择的节点。",
@@ -97,7 +97,7 @@ sealed partial class MainForm
         // The preferred region is updated whichever strategy was chosen, so switching back to
         // fixed later keeps the last selection. If there are no regions, only the strategy is
         // saved.
-        if (routes.SelectedItem is RegionOption selected)
+        if (fixedRegionBox.SelectedItem is RegionOption selected)
         {
             preferences.PreferredRegionId = selected.Id;
             regionBox.SelectedItem = regionBox.Items.Cast<RegionOption>()

@@ -175,7 +175,7 @@ internal sealed partial class MainForm : Form
             {
                 FinalizeConnectionRecord("切换节点");
             }
-            var name = regionBox.Items.Cast<RegionOption>()
+            var regionName = regionBox.Items.Cast<RegionOption>()
                 .FirstOrDefault(option => option.Id == status.RegionId)?.Name ?? status.RegionId;
             // ConnectedAt is used only when present and later than the year 2000, which filters
             // out default or unset times. Otherwise the start is taken as now.
@@ -188,7 +188,7 @@ internal sealed partial class MainForm : Form
             {
                 startedAt = historyRecordingStartedAt;
             }
-            activeConnection = new ActiveConnection(status.RegionId, name, startedAt);
+            activeConnection = new ActiveConnection(status.RegionId, regionName, startedAt);
             // The enable timestamp applies to the first record only, then it is cleared.
             historyRecordingStartedAt = DateTimeOffset.MinValue;
         }

@@ -32,8 +32,8 @@ internal sealed partial class MainForm : Form
         {
             // Any failure fetching or parsing the config keeps the built-in Telegram label and
             // link; the dialog still opens.
-            using var response = JsonDocument.Parse(await httpClient.GetStringAsync("https://support-portal.example/api/support-config"));
-            if (response.RootElement.TryGetProperty("support", out var support))
+            using var document = JsonDocument.Parse(await httpClient.GetStringAsync("https://support-portal.example/api/support-config"));
+            if (document.RootElement.TryGetProperty("support", out var support))
             {
                 if (support.TryGetProperty("telegramLabel", out var labelElement) &&
                     !string.IsNullOrWhiteSpace(labelElement.GetString()))
@@ -267,7 +267,7 @@ internal sealed partial class MainForm : Form
         {
             if (ticketList.SelectedItems.Count == 1 && ticketList.SelectedItems[0].Tag is string id)
             {
-                System.Windows.Forms.Clipboard.SetText(id);
+                Clipboard.SetText(id);
             }
         });
         ticketMenu.Items.Add("复制客服回复", null, (_, _) =>
@@ -277,11 +277,11 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            var support = tickets.FirstOrDefault(ticket => ticket.Id == id)?.AdminReply?.Trim();
-            if (!string.IsNullOrWhiteSpace(support))
+            var adminReply = tickets.FirstOrDefault(ticket => ticket.Id == id)?.AdminReply?.Trim();
+            if (!string.IsNullOrWhiteSpace(adminReply))
             {
                 // Nothing is copied when the reply is empty or whitespace.
-                System.Windows.Forms.Clipboard.SetText("工单 " + id + "\n客服回复\n" + support);
+                Clipboard.SetText("工单 " + id + "\n客服回复\n" + adminReply);
             }
         });
         ticketList.ContextMenuStrip = ticketMenu;
@@ -326,16 +326,12 @@ internal sealed partial class MainForm : Form
         history.Controls.Add(replyLayout, 0, 3);
         layout.Controls.Add(historyPanel, 1, 1);
 
-        // Guards the selection handler while the list is rebuilt; no shown code in this file sets
-        // it.
-        var reloadingTickets = false;
         ticketList.SelectedIndexChanged += (_, _) =>
         {
             // A reply needs one selected ticket, whenever the selection changes: under Mono the
             // list reports no selection until its window exists, so the first load cannot tell.
             sendReply.Enabled = ticketList.SelectedItems.Count == 1;
-            if (reloadingTickets ||
-                ticketList.SelectedItems.Count != 1 ||
+            if (ticketList.SelectedItems.Count != 1 ||
                 ticketList.SelectedItems[0].Tag is not string id)
             {
                 return;
@@ -564,11 +560,11 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task<SupportDiagnosticUpload?> BuildSupportDiagnosticUploadAsync()
     {
-        var diagnostic = await Task.Run(CreateDiagnosticReport);
-        var id = Path.GetFileNameWithoutExtension(diagnostic);
+        var reportPath = await Task.Run(CreateDiagnosticReport);
+        var id = Path.GetFileNameWithoutExtension(reportPath);
         try
         {
-            var bytes = await File.ReadAllBytesAsync(diagnostic);
+            var bytes = await File.ReadAllBytesAsync(reportPath);
             var redacted = RedactedSupportDiagnosticBytes(bytes);
             if (redacted is null)
             {
@@ -581,7 +577,7 @@ internal sealed partial class MainForm : Form
         {
             // The temporary report file is always deleted, also when reading or redaction throws;
             // a failed delete is ignored.
-            try { File.Delete(diagnostic); } catch { }
+            try { File.Delete(reportPath); } catch { }
         }
     }
 
@@ -664,8 +660,8 @@ internal sealed partial class MainForm : Form
         {
             // Throws on a network error or a reply without "ip"; RunBusyAsync receives the
             // exception.
-            using var response = JsonDocument.Parse(await httpClient.GetStringAsync("https://api64.ipify.org?format=json"));
-            var ip = response.RootElement.GetProperty("ip").GetString() ?? "未知";
+            using var document = JsonDocument.Parse(await httpClient.GetStringAsync("https://api64.ipify.org?format=json"));
+            var ip = document.RootElement.GetProperty("ip").GetString() ?? "未知";
             ShowMessage("当前公网出口 IP：" + ip + "\n\n" + (connected ? "VPN 已连接，此地址应当是所选节点出口。" : "VPN 未连接，此地址是当前本地网络出口。"), false);
         });
     }

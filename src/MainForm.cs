@@ -176,7 +176,7 @@ internal sealed partial class MainForm : Form
             // These simulated samples are marked as measured with 5 successful samples. That count
             // lets the recommendation logic treat them like real measurements instead of skipping
             // them as unmeasured.
-            var simulatedRoutes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+            var simulatedLatencies = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
             {
                 ["hk-hongkong"] = 62,
                 ["cn-default"] = 88,
@@ -184,9 +184,9 @@ internal sealed partial class MainForm : Form
             };
             foreach (var region in regionBox.Items.Cast<RegionOption>())
             {
-                if (simulatedRoutes.TryGetValue(region.Id, out var estimatedLatency))
+                if (simulatedLatencies.TryGetValue(region.Id, out var simulatedLatencyMs))
                 {
-                    region.LatencyMs = estimatedLatency;
+                    region.LatencyMs = simulatedLatencyMs;
                     region.LatencyMeasured = true;
                     region.SuccessfulSamples = 5;
                 }
@@ -370,7 +370,6 @@ internal sealed partial class MainForm : Form
             ShowImageMargin = false,
             Padding = new Padding(6)
         };
-        var menuItems = menu.Items;
 
         // The signed-in email is shown only while authenticated and non-blank. Otherwise the entry
         // falls back to the not-signed-in text. The entry is disabled so it works only as a label.
@@ -381,9 +380,9 @@ internal sealed partial class MainForm : Form
             Enabled = false,
             ForeColor = authenticated ? Primary : TextMuted
         };
-        menuItems.Add(status);
+        menu.Items.Add(status);
 
-        menuItems.Add(new ToolStripSeparator());
+        menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("系统设置", null, (_, _) => ShowSystemSettingsDialog());
         menu.Items.Add("检测出口 IP", null, async (_, _) => await ShowPublicIPAsync());
         menu.Items.Add("保护预检", null, async (_, _) => await RunProtectionReadinessAsync());
