@@ -137,24 +137,24 @@ internal sealed partial class MainForm : Form
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
             card.Controls.Add(layout);
 
-            safetyNote.Text = "智能推荐 · 正在检测优质节点";
-            safetyNote.ForeColor = Primary;
-            safetyNote.BackColor = Color.FromArgb(12, 62, 57);
+            recommendationPill.Text = "智能推荐 · 正在检测优质节点";
+            recommendationPill.ForeColor = Primary;
+            recommendationPill.BackColor = Color.FromArgb(12, 62, 57);
             // Dock is cleared and Anchor set to None so the AutoSize label sits as a centred pill
             // in its spanned row instead of stretching across it.
-            safetyNote.Dock = DockStyle.None;
-            safetyNote.Anchor = AnchorStyles.None;
-            safetyNote.AutoSize = true;
-            safetyNote.Padding = new Padding(15, 6, 15, 6);
-            safetyNote.TextAlign = ContentAlignment.MiddleCenter;
+            recommendationPill.Dock = DockStyle.None;
+            recommendationPill.Anchor = AnchorStyles.None;
+            recommendationPill.AutoSize = true;
+            recommendationPill.Padding = new Padding(15, 6, 15, 6);
+            recommendationPill.TextAlign = ContentAlignment.MiddleCenter;
             // A click on the pill selects the recommended node, under the same rule as the
             // recommendation button.
-            safetyNote.Cursor = Cursors.Hand;
-            safetyNote.Click += (_, _) =>
+            recommendationPill.Cursor = Cursors.Hand;
+            recommendationPill.Click += (_, _) =>
             {
                 if (recommendNodeButton.Enabled) SelectRecommendedNode();
             };
-            layout.Controls.Add(safetyNote, 0, 0); layout.SetColumnSpan(safetyNote, 2);
+            layout.Controls.Add(recommendationPill, 0, 0); layout.SetColumnSpan(recommendationPill, 2);
 
             var heroHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Margin = new Padding(0, 0, 10, 8) };
             // The radar is a 184 square centred horizontally and 3 from the top, the same width as

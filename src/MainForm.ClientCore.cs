@@ -206,17 +206,17 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void SetConnectionState(bool value)
+    private void SetConnectionState(bool isConnected)
     {
-        var dropped = connected && !value;
-        connected = value;
-        statusBadge.Text = value ? "隐私保护已开启" : "隐私保护尚未开启";
-        statusBadge.ForeColor = value ? Primary : TextPrimary;
-        heroConnectButton.Text = value ? "断开" : "连接";
-        heroConnectButton.AccessibleName = value ? "断开 VPN" : "连接 VPN";
+        var dropped = connected && !isConnected;
+        connected = isConnected;
+        statusBadge.Text = isConnected ? "隐私保护已开启" : "隐私保护尚未开启";
+        statusBadge.ForeColor = isConnected ? Primary : TextPrimary;
+        heroConnectButton.Text = isConnected ? "断开" : "连接";
+        heroConnectButton.AccessibleName = isConnected ? "断开 VPN" : "连接 VPN";
         heroConnectButton.Invalidate();
         var regionName = allRegionOptions.FirstOrDefault(option => option.Id == lastConnectedRegion)?.Name ?? lastConnectedRegion;
-        trayIcon.Text = value ? "LanvaNo - 已连接 " + regionName : "LanvaNo - 未连接";
+        trayIcon.Text = isConnected ? "LanvaNo - 已连接 " + regionName : "LanvaNo - 未连接";
         if (dropped)
         {
             // The chart shows the drop at once instead of holding the last connected rate.

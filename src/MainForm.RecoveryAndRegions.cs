@@ -269,7 +269,7 @@ internal sealed partial class MainForm : Form
     {
         // The selection is kept by Id. It falls back to the saved preference, then to
         // "sg-central".
-        var selectedID = (regionBox.SelectedItem as RegionOption)?.Id ?? preferences.PreferredRegionId ?? "sg-central";
+        var selectedId = (regionBox.SelectedItem as RegionOption)?.Id ?? preferences.PreferredRegionId ?? "sg-central";
         // Measurements from the previous list are carried over by Id so a region refresh does not
         // reset latency, failures or cooldown. ToDictionary throws if two previous options share
         // an Id.
@@ -311,7 +311,7 @@ internal sealed partial class MainForm : Form
             regionBox.Items.AddRange(options.Cast<object>().ToArray());
             // The caller passes a non-empty list, and deduplication keeps at least one entry, so
             // options[0] exists.
-            regionBox.SelectedItem = options.FirstOrDefault(option => option.Id == selectedID) ?? options[0];
+            regionBox.SelectedItem = options.FirstOrDefault(option => option.Id == selectedId) ?? options[0];
         }
         finally
         {
@@ -397,7 +397,7 @@ internal sealed partial class MainForm : Form
         {
             MarkLatencyUnavailable(option);
             AppendLog(option.Name + " 测速失败：" + error.Message);
-            WriteDiagnosticEvent((string)$"latency region={option.Id} name={option.Name} error={error}");
+            WriteDiagnosticEvent($"latency region={option.Id} name={option.Name} error={error}");
         }
         finally
         {
@@ -428,7 +428,7 @@ internal sealed partial class MainForm : Form
     private void ApplyRegionRanking(IReadOnlyList<RegionOption> options)
     {
         var selected = regionBox.SelectedItem as RegionOption;
-        var selectedID = selected?.Id;
+        var selectedId = selected?.Id;
         var ranked = VisibleRegions(options).ToArray();
 
         regionBox.BeginUpdate();
@@ -439,7 +439,7 @@ internal sealed partial class MainForm : Form
             // Selection falls back in order: same Id, then same name (the visible entry may be
             // another Id after deduplication), then the first available region, then the first
             // entry.
-            regionBox.SelectedItem = ranked.FirstOrDefault(option => option.Id == selectedID) ??
+            regionBox.SelectedItem = ranked.FirstOrDefault(option => option.Id == selectedId) ??
                 ranked.FirstOrDefault(option => selected != null &&
                     option.Name.Equals(selected.Name, StringComparison.CurrentCultureIgnoreCase)) ??
                 ranked.FirstOrDefault(option => option.Available) ?? ranked.FirstOrDefault();
@@ -484,7 +484,7 @@ internal sealed partial class MainForm : Form
             option.Available && !option.CoolingDown && option.LatencyMs.HasValue);
         if (recommended == null)
         {
-            safetyNote.Text = "智能推荐 · 暂无可测速节点";
+            recommendationPill.Text = "智能推荐 · 暂无可测速节点";
             recommendNodeButton.Enabled = false;
             recommendNodeButton.Tag = null;
             return;
@@ -492,7 +492,7 @@ internal sealed partial class MainForm : Form
 
         recommendNodeButton.Enabled = !connected && !busy;
         recommendNodeButton.Tag = recommended.Id;
-        safetyNote.Text = (string)$"智能推荐 · {recommended.Name} 预计全链路 {recommended.EstimatedFullPathLatencyMs ?? recommended.LatencyMs} ms · {recommended.QualityText}";
+        recommendationPill.Text = $"智能推荐 · {recommended.Name} 预计全链路 {recommended.EstimatedFullPathLatencyMs ?? recommended.LatencyMs} ms · {recommended.QualityText}";
     }
 
     private void SelectRecommendedNode()
@@ -503,7 +503,7 @@ internal sealed partial class MainForm : Form
             .FirstOrDefault(item => item.Id == recommendedID && item.Available && !item.CoolingDown);
         if (option == null) return;
         regionBox.SelectedItem = option;
-        AppendLog((string)$"已选择推荐节点：{option.Name}，延迟 {option.LatencyMs} ms，{option.QualityText}。");
+        AppendLog($"已选择推荐节点：{option.Name}，延迟 {option.LatencyMs} ms，{option.QualityText}。");
     }
 
     private void OnRegionSelectionChanged()
@@ -533,30 +533,30 @@ internal sealed partial class MainForm : Form
     {
         if (quickNodeButtons.Length == 0) return;
 
-        var selectedID = (regionBox.SelectedItem as RegionOption)?.Id;
-        var bestByLocation = RankRegions(regionBox.Items.Cast<RegionOption>()).ToList();
-        var selected = new List<RegionOption>();
+        var selectedId = (regionBox.SelectedItem as RegionOption)?.Id;
+        var rankedRegions = RankRegions(regionBox.Items.Cast<RegionOption>()).ToList();
+        var quickNodeChoices = new List<RegionOption>();
         var preferredCountries = new[] { "HK", "CN", "SG" };
         // One slot each for HK, CN and SG is filled first, taking the best-ranked match. Chosen
         // items are removed so they are not repeated.
         foreach (var preferredCode in preferredCountries)
         {
-            var nextPreferred = bestByLocation.FirstOrDefault(option =>
+            var nextPreferred = rankedRegions.FirstOrDefault(option =>
                 NormalizeCountryCode(option.Id, option.CountryCode, option.Name)
                     .Equals(preferredCode, StringComparison.OrdinalIgnoreCase));
             if (nextPreferred != null)
             {
-                selected.Add(nextPreferred);
-                bestByLocation.Remove(nextPreferred);
+                quickNodeChoices.Add(nextPreferred);
+                rankedRegions.Remove(nextPreferred);
             }
         }
         // The remaining slots take the next best-ranked regions. Surplus buttons are blanked and
         // disabled below.
-        selected.AddRange(bestByLocation.Take(quickNodeButtons.Length - selected.Count));
+        quickNodeChoices.AddRange(rankedRegions.Take(quickNodeButtons.Length - quickNodeChoices.Count));
         for (var index = 0; index < quickNodeButtons.Length; index++)
         {
             var button = quickNodeButtons[index];
-            if (index >= selected.Count)
+            if (index >= quickNodeChoices.Count)
             {
                 button.Text = "";
                 button.Tag = null;
@@ -565,7 +565,7 @@ internal sealed partial class MainForm : Form
                 continue;
             }
 
-            var option = selected[index];
+            var option = quickNodeChoices[index];
             button.Text = "";
             button.Tag = option;
             // The visible text is empty, so the name and metric reach assistive tools only through
@@ -577,8 +577,8 @@ internal sealed partial class MainForm : Form
                 connected,
                 option.Available,
                 option.CoolingDown);
-            button.BackColor = option.Id == selectedID ? Color.FromArgb(24, 61, 91) : Color.FromArgb(18, 34, 58);
-            button.FlatAppearance.BorderColor = option.Id == selectedID ? Primary : Color.FromArgb(43, 70, 105);
+            button.BackColor = option.Id == selectedId ? Color.FromArgb(24, 61, 91) : Color.FromArgb(18, 34, 58);
+            button.FlatAppearance.BorderColor = option.Id == selectedId ? Primary : Color.FromArgb(43, 70, 105);
             button.Invalidate();
         }
     }

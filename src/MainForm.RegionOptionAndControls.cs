@@ -507,7 +507,7 @@ internal sealed partial class MainForm : Form
         await RefreshNetworkDataAsync(false, false);
     }
 
-    private async void UpdateTimer_Tick(object? sender, EventArgs e)
+    private async void TelemetryTimer_Tick(object? sender, EventArgs e)
     {
         await MonitorConnectionAsync();
     }
@@ -532,7 +532,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    internal static string RequiredElementString(JsonElement element, string name)
+    internal static string ElementStringValue(JsonElement element, string name)
     {
         // A missing or non-string property gives an empty string rather than an error, so callers
         // must treat empty as "absent". The value is trimmed.

@@ -450,7 +450,7 @@ internal sealed partial class MainForm : Form
                 using var response = await httpClient.SendAsync(request);
                 if (!response.IsSuccessStatusCode)
                 {
-                    throw new InvalidOperationException(await ApiError(response, "工单提交失败"));
+                    throw new InvalidOperationException(await ReadApiErrorAsync(response, "工单提交失败"));
                 }
 
                 // The draft is deleted only after a success status; on any failure it stays, so
@@ -560,7 +560,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task<SupportDiagnosticUpload?> BuildSupportDiagnosticUploadAsync()
     {
-        var reportPath = await Task.Run(CreateDiagnosticReport);
+        var reportPath = await Task.Run(CreateDiagnosticReportAsync);
         var id = Path.GetFileNameWithoutExtension(reportPath);
         try
         {

@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
         using var response = await httpClient.GetAsync("https://support-portal.example/api/support");
         if (!response.IsSuccessStatusCode)
         {
-            throw new InvalidOperationException(await ApiError(response, "工单同步失败"));
+            throw new InvalidOperationException(await ReadApiErrorAsync(response, "工单同步失败"));
         }
 
         return JsonSerializer.Deserialize<TicketListResponse>(await response.Content.ReadAsStringAsync(), new JsonSerializerOptions
@@ -104,11 +104,11 @@ internal sealed partial class MainForm : Form
             content);
         if (!response.IsSuccessStatusCode)
         {
-            throw new InvalidOperationException(await ApiError(response, "追问发送失败"));
+            throw new InvalidOperationException(await ReadApiErrorAsync(response, "追问发送失败"));
         }
     }
 
-    private static async Task<string> ApiError(HttpResponseMessage response, string fallback)
+    private static async Task<string> ReadApiErrorAsync(HttpResponseMessage response, string fallback)
     {
         var statusText = $"{fallback}（HTTP {(int)response.StatusCode}）";
         try
@@ -121,7 +121,7 @@ internal sealed partial class MainForm : Form
 
             // The service answers {"error": "..."}.
             using var document = JsonDocument.Parse(body);
-            var error = RequiredElementString(document.RootElement, "error");
+            var error = ElementStringValue(document.RootElement, "error");
             return error.Length > 0 ? error : statusText;
         }
         catch (Exception)
@@ -228,7 +228,7 @@ internal sealed partial class MainForm : Form
     /// <summary>
     /// Runs on a worker thread, so it reads only plain fields and never a control.
     /// </summary>
-    private async Task<string> CreateDiagnosticReport()
+    private async Task<string> CreateDiagnosticReportAsync()
     {
         var reportId = $"lanvano-diagnostic-{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N").Substring(0, 8)}";
         SupportDiagnosticSnapshot? snapshot = null;
@@ -479,7 +479,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Like RequiredElementString, but a missing object, a differently cased name or a number or
+    /// Like ElementStringValue, but a missing object, a differently cased name or a number or
     /// boolean value still reads as text instead of failing.
     /// </summary>
     private static string ReadString(JsonElement element, string name)
@@ -517,7 +517,7 @@ internal sealed partial class MainForm : Form
     {
         await RunBusyAsync("正在生成诊断信息……", async () =>
         {
-            var reportPath = await Task.Run(CreateDiagnosticReport);
+            var reportPath = await Task.Run(CreateDiagnosticReportAsync);
             byte[]? redacted;
             try
             {

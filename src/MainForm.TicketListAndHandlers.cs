@@ -61,13 +61,13 @@ internal sealed partial class MainForm : Form
             }
             // Selecting an item here raises the list's selection events, which update the details
             // pane; only the empty case sets the text directly.
-            var firstItem = ticketList.Items.Cast<ListViewItem>()
+            var itemToSelect = ticketList.Items.Cast<ListViewItem>()
                 .FirstOrDefault(item => item.Tag as string == selectedTicketId)
                 ?? ticketList.Items.Cast<ListViewItem>().FirstOrDefault();
-            if (firstItem is not null)
+            if (itemToSelect is not null)
             {
-                firstItem.Selected = true;
-                firstItem.EnsureVisible();
+                itemToSelect.Selected = true;
+                itemToSelect.EnsureVisible();
             }
             else
             {

@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
     private readonly CheckBox autoReconnectBox = new();
     private readonly CheckBox smartFailoverBox = new();
     private readonly TextBox logBox = new();
-    private readonly RoundedLabel safetyNote = new() { CornerRadius = 16 };
+    private readonly RoundedLabel recommendationPill = new() { CornerRadius = 16 };
     private readonly Label routeStrategySummary = new();
     private readonly Label connectionModeSummary = new();
     private readonly NotifyIcon trayIcon = new();

@@ -43,8 +43,8 @@ public class ClientCoreJobTests
             var quickNodes = session.Get<Button[]>("quickNodeButtons");
             Assert.All(quickNodes, button => Assert.NotNull(button.Tag));
             Assert.Contains(quickNodes, button => button.Enabled);
-            Assert.StartsWith("智能推荐 · ", session.Get<Label>("safetyNote").Text);
-            Assert.Contains(" ms", session.Get<Label>("safetyNote").Text);
+            Assert.StartsWith("智能推荐 · ", session.Get<Label>("recommendationPill").Text);
+            Assert.Contains(" ms", session.Get<Label>("recommendationPill").Text);
             Assert.DoesNotContain(session.Messages, message => !message.StartsWith("LanvaNo 更新"));
         }, beforeStart: () => SignInThroughCore());
     }
@@ -138,7 +138,7 @@ public class ClientCoreJobTests
             var other = nodes.First(button => Id(button.Tag) != recommended);
             session.Click(other);
             await session.Until(() => session.Selected() == Id(other.Tag));
-            session.Click(session.Get<Label>("safetyNote"));
+            session.Click(session.Get<Label>("recommendationPill"));
             await session.Until(() => session.Selected() == recommended);
             string? Name() => (string?)Property(session.Get<ComboBox>("regionBox").SelectedItem!, "Name");
             var chosen = Name();
