@@ -57,7 +57,7 @@ internal sealed partial class MainForm : Form
         string Summary,
         List<string> Warnings);
 
-    private sealed partial record ProtectionReadiness(
+    private sealed record ProtectionReadiness(
         bool Supported,
         bool BaseFilteringEngineRunning,
         bool EngineAccessible,

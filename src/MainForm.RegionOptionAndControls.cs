@@ -8,7 +8,7 @@ namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed partial record RegionResponse
+    private sealed record RegionResponse
     {
         public RegionResponse(List<RegionDto> Regions)
         {

@@ -54,7 +54,7 @@ internal sealed partial class MainForm : Form
         string Message,
         bool IncludeDiagnostics,
         DateTimeOffset UpdatedAt);
-    private sealed partial record AccountSnapshot(
+    private sealed record AccountSnapshot(
         string Id,
         string Email,
         string PlanId,

@@ -13,10 +13,6 @@ namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed partial record ProtectionReadiness
-    {
-    }
-
     /// <summary>
     /// Records compare by value, so two manifests with identical fields are equal.
     /// </summary>
