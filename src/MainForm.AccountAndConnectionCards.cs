@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Net.NetworkInformation;
-using System.Windows.Forms;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

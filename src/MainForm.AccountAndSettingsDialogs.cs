@@ -1,9 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Headers;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Microsoft.Win32;
 
 namespace LanvaNo.GUI;

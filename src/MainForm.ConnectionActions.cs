@@ -1,9 +1,4 @@
-using System.Drawing.Drawing2D;
 using System.Globalization;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.Versioning;
-using System.Windows.Forms;
 
 namespace LanvaNo.GUI;
 

@@ -1,12 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

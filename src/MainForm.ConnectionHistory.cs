@@ -1,14 +1,5 @@
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
 
 namespace LanvaNo.GUI;
 

@@ -1,10 +1,4 @@
-using System.Collections.Concurrent;
-using System.Media;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace LanvaNo.GUI;
 

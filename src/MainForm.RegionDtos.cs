@@ -1,8 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

@@ -1,7 +1,4 @@
 using System.Drawing.Drawing2D;
-using System.Net.Http.Headers;
-using System.Net.Mail;
-using System.Text;
 using System.Text.Json;
 
 namespace LanvaNo.GUI;

@@ -1,10 +1,3 @@
-using System.Net.Http.Headers;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

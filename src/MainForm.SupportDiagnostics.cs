@@ -1,12 +1,4 @@
-using System.IO.Compression;
-using System.Drawing.Drawing2D;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 
 namespace LanvaNo.GUI;
 

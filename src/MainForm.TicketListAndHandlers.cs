@@ -1,12 +1,3 @@
-using System;
-using System.Drawing;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Threading.Tasks;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

@@ -1,14 +1,3 @@
-using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Security;
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 namespace LanvaNo.GUI;
 
 internal sealed partial class MainForm : Form

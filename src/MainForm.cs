@@ -1,12 +1,7 @@
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Mail;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace LanvaNo.GUI;
 

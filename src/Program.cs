@@ -1,6 +1,4 @@
 using System.Text;
-using System.Runtime.InteropServices;
-using Microsoft.Win32;
 
 namespace LanvaNo.GUI;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace LanvaNo.GUI;
 
 /// <summary>主界面控件可用性快照。每个字段都是可直接应用到控件的UI层判定。</summary>
