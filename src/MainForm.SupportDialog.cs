@@ -586,7 +586,7 @@ internal sealed partial class MainForm : Form
         var topics = new ListBox
         {
             Dock = DockStyle.Fill,
-            BackColor = Color.FromArgb(17, 28, 50),
+            BackColor = Card,
             ForeColor = TextPrimary,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("Microsoft YaHei UI", 11F)

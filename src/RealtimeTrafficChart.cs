@@ -97,8 +97,8 @@ internal sealed class RealtimeTrafficChart : Control
         // 15% headroom keeps the peak below the top edge; the floor of 1 Mbps stops a near-idle
         // line from being stretched to full height. Example: a 20 Mbps peak gives a 23 Mbps scale.
         var maximum = Math.Max(1.0, Math.Max(downloadSamples.DefaultIfEmpty(0).Max(), uploadSamples.DefaultIfEmpty(0).Max()) * 1.15);
-        DrawSeries(graphics, chart, downloadSamples, maximum, Color.FromArgb(90, 210, 255));
-        DrawSeries(graphics, chart, uploadSamples, maximum, Color.FromArgb(91, 224, 175));
+        DrawSeries(graphics, chart, downloadSamples, maximum, downloadBrush.Color);
+        DrawSeries(graphics, chart, uploadSamples, maximum, uploadBrush.Color);
     }
 
     private static void DrawSeries(Graphics graphics, Rectangle area, IEnumerable<double> values, double maximum, Color color)
