@@ -117,7 +117,7 @@ internal sealed class UiSession
         typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethod("PostQuitMessage", Members)!.Invoke(null, new object[] { 0 });
     }
 
-    /// <summary>For a job that ends the program: passes when the window's loop ends by itself.</summary>
+    /// <summary>For a test whose action ends the program: passes when the window's loop ends by itself.</summary>
     public Task ProgramExit(int seconds = 30)
     {
         exitExpected = true;
@@ -216,8 +216,6 @@ internal sealed class UiSession
     public T Get<T>(string name) => (T)Field(name).GetValue(Form)!;
 
     public void Set(string name, object? value) => Field(name).SetValue(Form, value);
-
-    public Task Call(string name, params object?[] arguments) => (Task)Invoke(name, arguments)!;
 
     public object? Invoke(string name, params object?[] arguments)
     {

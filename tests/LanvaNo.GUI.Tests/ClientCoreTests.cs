@@ -5,14 +5,14 @@ using static LanvaNo.GUI.Tests.UiSession;
 namespace LanvaNo.GUI.Tests;
 
 /// <summary>
-/// The window's jobs against the client core stand-in, each started from its own control as the
+/// The window's features against the client core stand-in, each started from its own control as the
 /// program wires it.
 /// </summary>
-public class ClientCoreJobTests
+public class ClientCoreTests
 {
     private const string Demo = "demo@lanvano.test", DemoPassword = "LanvaNo-demo-2026";
 
-    internal static void SignInThroughCore(string email = "demo@lanvano.test", string password = "LanvaNo-demo-2026")
+    internal static void SignInThroughCore(string email = Demo, string password = DemoPassword)
     {
         var startInfo = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "LanvaNo.exe")}\" login --email {email} --password-stdin")
         {

@@ -7,10 +7,10 @@ using static LanvaNo.GUI.Tests.UiSession;
 namespace LanvaNo.GUI.Tests;
 
 /// <summary>
-/// The window's jobs against the service stand-in, each started from its own control. Tickets on
+/// The window's features against the service stand-in, each started from its own control. Tickets on
 /// the shared server are global, so each test finds its own by a unique subject.
 /// </summary>
-public class ServiceJobTests
+public class ServiceTests
 {
     private const string Support = "https://support-portal.example";
     private const string Releases = "/var/lib/lanvano-stub/releases";
@@ -97,7 +97,7 @@ public class ServiceJobTests
             list.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "复制客服回复").PerformClick();
             Assert.Equal($"工单 {id}\n客服回复\n{answer}", Clipboard.GetText());
             await Close(session, dialog);
-        }, beforeStart: () => ClientCoreJobTests.SignInThroughCore());
+        }, beforeStart: () => ClientCoreTests.SignInThroughCore());
     }
 
     [Fact]
@@ -140,7 +140,7 @@ public class ServiceJobTests
             Assert.False(session.Form.Visible);
         }, beforeStart: () =>
         {
-            ClientCoreJobTests.SignInThroughCore();
+            ClientCoreTests.SignInThroughCore();
             id = Api(HttpMethod.Post, Support + "/api/support", new { category = "technical", subject, message = "连接后没有下载流量，上传正常" }).GetProperty("id").GetString()!;
             Api(HttpMethod.Post, $"{Support}/admin/support/{id}/reply", new { message = "收到，正在排查" });
         });
@@ -182,7 +182,7 @@ public class ServiceJobTests
             typeof(Control).GetMethod("OnClick", Hidden)!.Invoke(All(invite).OfType<LinkLabel>().Single(), new object[] { EventArgs.Empty });
             await session.Until(() => File.Exists(opened) && File.ReadAllText(opened) == "https://www.vpn-portal.example/announcements\n");
             await Close(session, invite);
-        }, beforeStart: () => ClientCoreJobTests.SignInThroughCore()));
+        }, beforeStart: () => ClientCoreTests.SignInThroughCore()));
     }
 
     [Fact]
@@ -195,7 +195,7 @@ public class ServiceJobTests
             await Menu(session, "检测出口 IP");
             await session.Until(() => session.Messages.Count > 0);
             Assert.Equal("LanvaNo：当前公网出口 IP：127.0.0.1\n\nVPN 未连接，此地址是当前本地网络出口。", session.Messages.Single());
-        }, beforeStart: () => ClientCoreJobTests.SignInThroughCore());
+        }, beforeStart: () => ClientCoreTests.SignInThroughCore());
     }
 
     [Fact]
@@ -232,7 +232,7 @@ public class ServiceJobTests
                 await Update(session, "安装包校验失败，已拒绝安装。请稍后重试，或从官网下载。");
             }, beforeStart: () =>
             {
-                ClientCoreJobTests.SignInThroughCore();
+                ClientCoreTests.SignInThroughCore();
                 // Publishes a release that is not newer; the shipped folder is back at once.
                 Directory.Move(shipped, aside);
                 Directory.CreateDirectory(Path.Combine(Releases, older));
@@ -269,7 +269,7 @@ public class ServiceJobTests
             Find<Button>(save, "Save").PerformClick();
             await session.Until(() => session.Messages.Count > 0);
             Assert.StartsWith("LanvaNo：诊断信息已导出：\n" + file, session.Messages.Single());
-        }, beforeStart: () => ClientCoreJobTests.SignInThroughCore());
+        }, beforeStart: () => ClientCoreTests.SignInThroughCore());
 
         var text = File.ReadAllText(file);
         using var report = JsonDocument.Parse(text);
